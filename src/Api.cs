@@ -14,5 +14,10 @@ namespace FrailtyMedical
         /// An item counts as medical only when MedDefs.Find returns a definition for it.
         /// </summary>
         public static bool IsMedical(Item item) => MedDefs.Find(item) != null;
+
+        /// <summary>
+        /// True only while a Borrowed Time death is being dealt, so other mods can tell it apart.
+        /// </summary>
+        public static bool BorrowedTimeRanOut;
     }
 }

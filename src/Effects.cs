@@ -197,7 +197,7 @@ internal static class Others
 
 internal static class Drinkable
 {
-    internal const string Guid = "Vantor.Drinkable";
+    internal const string Guid = "Miles.Drinkable";
 
     internal static bool Installed
     {

@@ -13,7 +13,7 @@ namespace FrailtyMedical
 		private static UnityEngine.GameObject Pen =>
 			pen != null ? pen : (pen = MedItems.MakeProp("ETGc", MedItems.ModelScale(MedId.Morphine), red));
 		private static UnityEngine.GameObject Dressing =>
-			dressing != null ? dressing : (dressing = MedItems.MakeProp("Dressing", MedItems.ModelScale(MedId.Bandage)));
+			dressing != null ? dressing : (dressing = MedItems.MakeProp("Dressing", MedItems.ModelScale(MedId.Bandage), null));
 		private static readonly UnityEngine.Color red = new UnityEngine.Color(0.9f, 0.08f, 0.1f);
 
 		internal static void Place(bool isPen, bool show, Transform hand, UnityEngine.Vector3 localPos, Quaternion localRot, int layer, float liquid = 1f)

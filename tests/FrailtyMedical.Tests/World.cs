@@ -1,0 +1,63 @@
+using System;
+using System.IO;
+using BepInEx.Bootstrap;
+using Frailty.Manager;
+using FrailtyMedical;
+using Unity.Netcode;
+using UnityEngine;
+using Xunit;
+
+// Harmony patches and the plug-in's statics are global: one world, tests one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace FrailtyMedical.Tests
+{
+    // The world every test shares: built once the way the example host builds it (the game's scene, the optional mods'
+    // stand-ins, then the plug-in through the mod loader and the game's start-up calls).
+    public static class World
+    {
+        public static readonly string PluginFolder = Path.Combine(Path.GetTempPath(), "frailtymedical-tests-" + Environment.ProcessId);
+        private static bool started;
+
+        public static void Ensure()
+        {
+            if (started) return;
+            started = true;
+            Directory.CreateDirectory(PluginFolder);
+            GameWorld.Build(credits: 1000);
+            Chainloader.LoadPlugin(typeof(Plugin), Path.Combine(PluginFolder, "FrailtyMedical.dll"));
+            GameNetworkManager.Instance.Start();
+            StartOfRound.Instance.Awake();
+            StartOfRound.Instance.Start();
+            GameWorld.Terminal.Awake();
+            GameWorld.Terminal.BeginUsingTerminal();
+        }
+
+        // Back to a plain state between tests: host acting, every player alive at full health with empty hands and no
+        // conditions, no buffs, a few frames run.
+        public static void Fresh()
+        {
+            Ensure();
+            NetworkManager.SetSingleton(GameWorld.Host);
+            foreach (var p in GameWorld.Players)
+            {
+                for (int i = 0; i < p.ItemSlots.Length; i++)
+                    if (p.ItemSlots[i] != null) { UnityEngine.Object.Destroy(p.ItemSlots[i].gameObject); p.ItemSlots[i] = null; }
+                p.currentlyHeldObjectServer = null;
+                ConditionManager.For(p).conditions.Clear();
+            }
+            StartOfRound.Instance.ReviveDeadPlayers();
+            Buffs.Clear();
+            EngineLoop.Run(0.1f);
+        }
+
+        public static GrabbableObject Hold(string itemName, int player = 0)
+        {
+            var p = GameWorld.Players[player];
+            var item = GameWorld.Spawn(GameWorld.Item(itemName));
+            GameWorld.Give(p, item, Array.FindIndex(p.ItemSlots, s => s == null));
+            EngineLoop.Step();
+            return item;
+        }
+    }
+}
