@@ -63,6 +63,7 @@ internal static class Teammate
     internal static void Forget() => Looked = null;
 
     /// <summary>False once the target is out of reach or has died or come back since the use began.</summary>
+    // def goes unused: every pen has the same reach.
     internal static bool StillThere(PlayerControllerB player, PlayerControllerB target, bool wasDead, MedDef def)
     {
         if (player == null || target == null || player.gameplayCamera == null) return false;

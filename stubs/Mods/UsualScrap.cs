@@ -46,6 +46,7 @@ namespace UsualScrap.Behaviors
             p.isPlayerControlled = true;
             p.health = reviveHealth;
             p.TeleportPlayer(position);
+            if (p.playerBodyAnimator != null) p.playerBodyAnimator.SetBool("dead", false);
             if (p.deadBody != null)
             {
                 Object.Destroy(p.deadBody.gameObject);

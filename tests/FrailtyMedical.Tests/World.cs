@@ -25,6 +25,7 @@ namespace FrailtyMedical.Tests
             started = true;
             Directory.CreateDirectory(PluginFolder);
             GameWorld.Build(credits: 1000);
+            OptionalMods.LoadAll(PluginFolder);
             Chainloader.LoadPlugin(typeof(Plugin), Path.Combine(PluginFolder, "FrailtyMedical.dll"));
             GameNetworkManager.Instance.Start();
             StartOfRound.Instance.Awake();
