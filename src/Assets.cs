@@ -15,7 +15,8 @@ namespace FrailtyMedical
     internal static class Assets
     {
         private static Dictionary<string, string> files;
-        private static readonly Dictionary<string, UnityEngine.Object> cache = new Dictionary<string, UnityEngine.Object>();
+        private static readonly Dictionary<string, UnityEngine.Object> cache =
+            new Dictionary<string, UnityEngine.Object>();
 
         internal static Sprite Icon(string name) => Load("icon:" + name, () =>
         {

@@ -5,9 +5,9 @@ using UnityEngine;
 using UnityEngine.UI;
 namespace FrailtyMedical
 {
-	// Buffs colour the health and stamina bars while the "Bar colors" setting is on.
-	// Nothing in the plug-in says how EladsHUD+'s bars are reached, so only the
-	// game's own meters are coloured.
+	// Buffs colour the stamina meter while the "Bar colors" setting is on. The
+	// health colours are for EladsHUD+'s bars, and nothing in the plug-in says how
+	// those are reached, so only the game's own stamina meter is coloured.
 	internal static class BarColors
 	{
 		// A bar and the colour it had when a buff first coloured it, put back once no
@@ -36,7 +36,7 @@ namespace FrailtyMedical
 			}
 		}
 
-		private static readonly Bar health = new Bar(), stamina = new Bar();
+		private static readonly Bar stamina = new Bar();
 
 		// Patched here rather than by PatchAll, so a failure costs only the colours.
 		internal static void TryPatch(Harmony harmony)
@@ -53,16 +53,13 @@ namespace FrailtyMedical
 		private static void Paint(PlayerControllerB __instance)
 		{
 			if (!Local.Is(__instance)) return;
-			Color? hp = null, sp = null;
+			Color? sp = null;
 			if (MedConfig.Instance.BarColors.Value)
 			{
-				if (Buffs.Has(BuffKind.Painless)) hp = BuffInfo.Color(BuffKind.Painless);
-				else if (Buffs.Has(BuffKind.Surge)) hp = BuffInfo.Color(BuffKind.Surge);
 				if (Buffs.Has(BuffKind.ShallowBreath) || Buffs.Has(BuffKind.Winded) || Buffs.Has(BuffKind.Strained)) sp = BuffInfo.Red;
 				else if (Buffs.Has(BuffKind.PackMule)) sp = BuffInfo.Color(BuffKind.PackMule);
 			}
 			stamina.Paint(__instance.sprintMeterUI, sp);
-			if (HUDManager.Instance != null) health.Paint(HUDManager.Instance.healthMeter, hp);
 		}
 	}
 }

@@ -18,8 +18,10 @@ internal static class BuffPatches
 
     private static MedConfig C => MedConfig.Instance;
 
+    // The meter as the frame starts, so the postfix can tell what the game's frame did to it.
     [HarmonyPatch("Update"), HarmonyPrefix]
-    private static void BeforeUpdate(PlayerControllerB __instance, out float __state) => __state = __instance.sprintMeter;
+    private static void BeforeUpdate(PlayerControllerB __instance, out float __state) =>
+        __state = __instance.sprintMeter;
 
     [HarmonyPatch("Update"), HarmonyPostfix]
     private static void AfterUpdate(PlayerControllerB __instance, float __state)

@@ -12,7 +12,7 @@ public class HUDManager : MonoBehaviour
     public static HUDManager Instance;
 
     public GameObject HUDContainer;
-    public Image healthMeter, holdInteractionFillAmount, holdingTwoHandedItem;
+    public Image holdInteractionFillAmount, holdingTwoHandedItem;
     public CanvasGroup holdInteractionCanvasGroup;
     public TextMeshProUGUI[] controlTipLines;
     public TextMeshProUGUI weightCounter;
@@ -56,7 +56,6 @@ public class HUDManager : MonoBehaviour
     public void UpdateHealthUI(int health, bool hurtPlayer = true)
     {
         shownHealth = health;
-        if (healthMeter != null) healthMeter.fillAmount = health / 100f;
     }
 
     public void SetCracksOnVisor(float playerHealth) => visorCracked = playerHealth < 20f;

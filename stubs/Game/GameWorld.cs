@@ -234,7 +234,6 @@ public static class GameWorld
         hud.HUDContainer = new GameObject("HUDContainer", typeof(RectTransform));
         hud.HUDContainer.transform.SetParent(canvas.transform, false);
         Transform c = hud.HUDContainer.transform;
-        hud.healthMeter = Ui<Image>(c, "HealthMeter");
         hud.holdInteractionCanvasGroup = Ui<CanvasGroup>(c, "HoldInteraction");
         hud.holdInteractionCanvasGroup.alpha = 0f;
         hud.holdInteractionFillAmount = Ui<Image>(hud.holdInteractionCanvasGroup.transform, "Fill");
