@@ -24,6 +24,7 @@ namespace FrailtyMedical.Tests
             if (started) return;
             started = true;
             Directory.CreateDirectory(PluginFolder);
+            AnimTests.WriteSounds(PluginFolder);
             GameWorld.Build(credits: 1000);
             OptionalMods.LoadAll(PluginFolder);
             Chainloader.LoadPlugin(typeof(Plugin), Path.Combine(PluginFolder, "FrailtyMedical.dll"));
