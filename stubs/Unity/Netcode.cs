@@ -206,6 +206,10 @@ namespace Unity.Netcode
         private readonly NetworkManager owner;
         private readonly Dictionary<string, HandleNamedMessageDelegate> handlers = new Dictionary<string, HandleNamedMessageDelegate>();
 
+        /// <summary>Stand-in: what this peer's handlers were given, in order (the peers share one world's objects, so this
+        /// is what tells which peer a message reached).</summary>
+        public readonly List<(string name, byte[] data)> Received = new List<(string, byte[])>();
+
         internal CustomMessagingManager(NetworkManager owner) { this.owner = owner; }
 
         public void RegisterNamedMessageHandler(string name, HandleNamedMessageDelegate callback) => handlers[name] = callback;
@@ -242,6 +246,7 @@ namespace Unity.Netcode
                     Message m = queue.Dequeue();
                     CustomMessagingManager cm = m.to.CustomMessagingManager;
                     if (cm == null || !cm.handlers.TryGetValue(m.name, out HandleNamedMessageDelegate h)) continue;
+                    cm.Received.Add((m.name, m.data));
                     NetworkManager was = NetworkManager.Singleton;
                     NetworkManager.SetSingleton(m.to);
                     try { h(m.sender, new FastBufferReader(m.data, Allocator.Temp)); }
