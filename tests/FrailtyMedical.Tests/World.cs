@@ -24,6 +24,8 @@ namespace FrailtyMedical.Tests
             if (started) return;
             started = true;
             Directory.CreateDirectory(PluginFolder);
+            // The plug-in lists its folder once, when the items are made at start: the art test's files must be there first.
+            ItemsTests.WriteArt(PluginFolder);
             GameWorld.Build(credits: 1000);
             OptionalMods.LoadAll(PluginFolder);
             Chainloader.LoadPlugin(typeof(Plugin), Path.Combine(PluginFolder, "FrailtyMedical.dll"));
