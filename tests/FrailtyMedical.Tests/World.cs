@@ -24,6 +24,8 @@ namespace FrailtyMedical.Tests
             if (started) return;
             started = true;
             Directory.CreateDirectory(PluginFolder);
+            // The plug-in lists its folder once, when the items are made at start: the tests' art and sounds must be there first.
+            ItemsTests.WriteArt(PluginFolder);
             AnimTests.WriteSounds(PluginFolder);
             GameWorld.Build(credits: 1000);
             OptionalMods.LoadAll(PluginFolder);
