@@ -24,6 +24,9 @@ namespace FrailtyMedical.Tests
             if (started) return;
             started = true;
             Directory.CreateDirectory(PluginFolder);
+            // Models for the kit's pen and dressing props (no art ships), so a kit use shows them.
+            foreach (string prop in new[] { "ETGc", "Dressing" })
+                File.WriteAllText(Path.Combine(PluginFolder, prop + ".obj"), "v 0 0 0\nv 0 0.1 0\nv 0.02 0 0\nf 1 2 3\n");
             GameWorld.Build(credits: 1000);
             OptionalMods.LoadAll(PluginFolder);
             Chainloader.LoadPlugin(typeof(Plugin), Path.Combine(PluginFolder, "FrailtyMedical.dll"));
