@@ -27,6 +27,9 @@ namespace FrailtyMedical.Tests
             // The plug-in lists its folder once, when the items are made at start: the tests' art and sounds must be there first.
             ItemsTests.WriteArt(PluginFolder);
             AnimTests.WriteSounds(PluginFolder);
+            // Models for the kit's pen and dressing props (no art ships), so a kit use shows them.
+            foreach (string prop in new[] { "ETGc", "Dressing" })
+                File.WriteAllText(Path.Combine(PluginFolder, prop + ".obj"), "v 0 0 0\nv 0 0.1 0\nv 0.02 0 0\nf 1 2 3\n");
             GameWorld.Build(credits: 1000);
             OptionalMods.LoadAll(PluginFolder);
             Chainloader.LoadPlugin(typeof(Plugin), Path.Combine(PluginFolder, "FrailtyMedical.dll"));
