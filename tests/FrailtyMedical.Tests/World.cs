@@ -46,10 +46,12 @@ namespace FrailtyMedical.Tests
         {
             Ensure();
             NetworkManager.SetSingleton(GameWorld.Host);
+            // Items held or left lying by earlier tests go (bodies go with the revive below).
+            foreach (var g in UnityEngine.Object.FindObjectsOfType<GrabbableObject>())
+                if (!(g is RagdollGrabbableObject)) UnityEngine.Object.Destroy(g.gameObject);
             foreach (var p in GameWorld.Players)
             {
-                for (int i = 0; i < p.ItemSlots.Length; i++)
-                    if (p.ItemSlots[i] != null) { UnityEngine.Object.Destroy(p.ItemSlots[i].gameObject); p.ItemSlots[i] = null; }
+                for (int i = 0; i < p.ItemSlots.Length; i++) p.ItemSlots[i] = null;
                 p.currentlyHeldObjectServer = null;
                 ConditionManager.For(p).conditions.Clear();
             }
