@@ -1,6 +1,5 @@
 // Stand-in for CSync (com.sigurd.csync): synced config classes whose entries read through their bound BepInEx config entries.
 using System;
-using System.Collections.Generic;
 using BepInEx.Configuration;
 using CSync.Lib;
 
@@ -8,9 +7,7 @@ namespace CSync.Lib
 {
     public class SyncedConfig2<T> where T : SyncedConfig2<T>
     {
-        public string GUID { get; }
-
-        public SyncedConfig2(string guid) { GUID = guid; }
+        public SyncedConfig2(string guid) { }
     }
 
     // One process holds host and clients, so every peer already reads the same entries.
@@ -34,13 +31,7 @@ namespace CSync.Lib
 
     public static class ConfigManager
     {
-        // The registered configs by GUID.
-        public static readonly Dictionary<string, object> Registered = new Dictionary<string, object>();
-
-        public static void Register<T>(T config) where T : SyncedConfig2<T>
-        {
-            Registered[config.GUID] = config;
-        }
+        public static void Register<T>(T config) where T : SyncedConfig2<T> { }
     }
 }
 

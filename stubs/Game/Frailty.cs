@@ -55,15 +55,14 @@ namespace Frailty.Manager
 {
     public enum ConditionType
     {
-        Wounded, GrazeWounded, BleedingWound, LongWoundBleed, WrappedWoundBleed,
-        Concussion, SoreArm, BrokenLeg, Sprained, Nauseous,
-        Drowning, Suffocating, BurningUp, Freezing
+        Wounded, GrazeWounded, BleedingWound, LongWoundBleed,
+        Concussion, BrokenLeg, Sprained,
+        Drowning, Suffocating, BurningUp
     }
 
     public class Condition
     {
         public ConditionType Type;
-        public float Duration;
         public float TimeLeft;
     }
 
@@ -96,16 +95,15 @@ namespace Frailty.Manager
             Condition c = Get(type);
             if (c != null && stackMode == StackMode.Reset)
             {
-                c.Duration = c.TimeLeft = duration;
+                c.TimeLeft = duration;
                 return c;
             }
             if (c != null && stackMode == StackMode.Extend)
             {
-                c.Duration += duration;
                 c.TimeLeft += duration;
                 return c;
             }
-            c = new Condition { Type = type, Duration = duration, TimeLeft = duration };
+            c = new Condition { Type = type, TimeLeft = duration };
             conditions.Add(c);
             return c;
         }
@@ -116,7 +114,7 @@ namespace Frailty.Manager
         {
             conditions.RemoveAll(c => c.Type == type);
             if (duration <= 0f) return null;
-            var n = new Condition { Type = type, Duration = duration, TimeLeft = duration };
+            var n = new Condition { Type = type, TimeLeft = duration };
             conditions.Add(n);
             return n;
         }
@@ -150,15 +148,10 @@ namespace Frailty.Manager
         }
     }
 
+    // Every peer of this process shares the player objects, so there is nothing to send.
     public static class HealthSync
     {
-        // What was sent, in order: every peer of this process shares the player objects.
-        public static readonly List<(ulong player, int health)> Sent = new List<(ulong, int)>();
-
-        public static void Send(PlayerControllerB p)
-        {
-            if (p != null) Sent.Add((p.playerClientId, p.health));
-        }
+        public static void Send(PlayerControllerB p) { }
     }
 }
 

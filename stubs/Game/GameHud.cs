@@ -21,13 +21,9 @@ public class HUDManager : MonoBehaviour
     public AudioLowPassFilter audioListenerLowPass;
     public Animator gasHelmetAnimator, gameOverAnimator;
 
-    // What was shown: every tip in order, the current control tips, the health shown, camera shakes.
+    // What was shown: every tip in order, the current control tips.
     public readonly List<(string header, string body)> tips = new List<(string, string)>();
     public string[] controlTips = new string[0];
-    public int shownHealth = 100;
-    public readonly List<ScreenShakeType> shakes = new List<ScreenShakeType>();
-    public bool hudHidden, spectateUI, visorCracked;
-    public int spectateBoxes;
 
     private void Awake() => Instance = this;
 
@@ -53,28 +49,18 @@ public class HUDManager : MonoBehaviour
 
     public void ClearControlTips() => ChangeControlTipMultiple(null);
 
-    public void UpdateHealthUI(int health, bool hurtPlayer = true)
-    {
-        shownHealth = health;
-    }
+    public void UpdateHealthUI(int health, bool hurtPlayer = true) { }
 
-    public void SetCracksOnVisor(float playerHealth) => visorCracked = playerHealth < 20f;
+    public void SetCracksOnVisor(float playerHealth) { }
 
-    public void ShakeCamera(ScreenShakeType shakeType) => shakes.Add(shakeType);
+    public void ShakeCamera(ScreenShakeType shakeType) { }
 
     public void HideHUD(bool hide)
     {
-        hudHidden = hide;
         if (HUDContainer != null) HUDContainer.SetActive(!hide);
     }
 
-    public void RemoveSpectateUI() => spectateUI = false;
+    public void RemoveSpectateUI() { }
 
-    public void UpdateBoxesSpectateUI()
-    {
-        spectateBoxes = 0;
-        if (StartOfRound.Instance != null)
-            foreach (PlayerControllerB p in StartOfRound.Instance.allPlayerScripts)
-                if (p.isPlayerDead) spectateBoxes++;
-    }
+    public void UpdateBoxesSpectateUI() { }
 }

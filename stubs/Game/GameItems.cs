@@ -98,7 +98,6 @@ public class SpawnableItemWithRarity
 public class SelectableLevel
 {
     public int levelID;
-    public string PlanetName;
     public List<SpawnableItemWithRarity> spawnableScrap = new List<SpawnableItemWithRarity>();
 }
 

@@ -16,7 +16,6 @@ namespace GameNetcodeStuff
         public bool isPlayerDead;
         public bool isPlayerControlled = true;
         public bool criticallyInjured, hasBeenCriticallyInjured, bleedingHeavily;
-        public CauseOfDeath causeOfDeath;
 
         // Stamina: drains while sprinting over sprintTime seconds, refills over 10.
         public float sprintMeter = 1f;
@@ -55,8 +54,8 @@ namespace GameNetcodeStuff
         public bool clampLooking, disableLookInput, disableMoveInput, disableInteract, disableSyncInAnimation;
         public bool disconnectedMidGame, freeRotationInInteractAnimation, hasBegunSpectating;
         public bool holdingWalkieTalkie, speakingToWalkieTalkie, inShockingMinigame, inSpecialInteractAnimation;
-        public bool inVehicleAnimation, isClimbingLadder, isSinking, isUnderwater, isCrouching;
-        public bool parentedToElevatorLastFrame, setPositionOfDeadPlayer, voiceMuffledByEnemy, jetpackControls;
+        public bool inVehicleAnimation, isClimbingLadder, isSinking, isUnderwater;
+        public bool parentedToElevatorLastFrame, setPositionOfDeadPlayer, voiceMuffledByEnemy;
         public float drunkness, drunknessInertia, insanityLevel, maxInsanityLevel = 50f, poison;
         public float hinderedMultiplier = 1f, sinkingValue;
         public int isMovementHindered, sourcesCausingSinking;
@@ -64,7 +63,6 @@ namespace GameNetcodeStuff
         public object inAnimationWithEnemy;
         public Transform overrideGameOverSpectatePivot;
         public PlayerControllerB spectatedPlayerScript;
-        public bool bloodOnBody;
 
         private List<KeyValuePair<Transform, Quaternion>> restPose;
 
@@ -246,7 +244,6 @@ namespace GameNetcodeStuff
             isPlayerDead = true;
             isPlayerControlled = false;
             health = 0;
-            this.causeOfDeath = causeOfDeath;
             activatingItem = false;
             for (int i = 0; i < ItemSlots.Length; i++) Release(i, transform.position);
             if (playerBodyAnimator != null) playerBodyAnimator.SetBool("dead", true);
@@ -267,7 +264,6 @@ namespace GameNetcodeStuff
             go.transform.position = transform.position;
             DeadBodyInfo body = go.AddComponent<DeadBodyInfo>();
             body.playerObjectId = (int)playerClientId;
-            body.playerScript = this;
             int layer = Mathf.Max(0, LayerMask.NameToLayer("PlayerRagdoll"));
             string[] names = { "spine", "head", "leg.L", "leg.R" };
             Vector3[] at = { new Vector3(0f, 0.15f, 0f), new Vector3(0f, 0.15f, 0.7f), new Vector3(-0.15f, 0.1f, -0.7f), new Vector3(0.15f, 0.1f, -0.7f) };
@@ -313,14 +309,11 @@ namespace GameNetcodeStuff
 
         public void ResetZAndXRotation() => transform.rotation = Quaternion.Euler(0f, transform.eulerAngles.y, 0f);
 
-        public void ResetPlayerBloodObjects(bool resetBodyBlood = true)
-        {
-            if (resetBodyBlood) bloodOnBody = false;
-        }
+        public void ResetPlayerBloodObjects(bool resetBodyBlood = true) { }
 
-        public void Crouch(bool crouch) => isCrouching = crouch;
+        public void Crouch(bool crouch) { }
 
-        public void DisableJetpackControlsLocally() => jetpackControls = false;
+        public void DisableJetpackControlsLocally() { }
 
         public void DisablePlayerModel(GameObject playerObject, bool enable = false, bool disableLocalArms = false)
         {
@@ -332,14 +325,8 @@ namespace GameNetcodeStuff
 public class DeadBodyInfo : MonoBehaviour
 {
     public int playerObjectId;
-    public GameNetcodeStuff.PlayerControllerB playerScript;
     public Rigidbody[] bodyParts;
     public GrabbableObject grabBodyObject;
-    public bool deactivated;
 
-    public void DeactivateBody(bool setActive)
-    {
-        gameObject.SetActive(setActive);
-        deactivated = !setActive;
-    }
+    public void DeactivateBody(bool setActive) => gameObject.SetActive(setActive);
 }

@@ -9,9 +9,9 @@ using GameNetcodeStuff;
 using UnityEngine;
 using UnityEngine.InputSystem;
 
-public enum CauseOfDeath { Unknown, Bludgeoning, Gravity, Blast, Suffocation, Drowning, Burning, Infection }
+public enum CauseOfDeath { Unknown }
 
-public enum ScreenShakeType { Small, Big, Long, VeryStrong }
+public enum ScreenShakeType { Big }
 
 public class ReverbPreset
 {
@@ -43,7 +43,6 @@ public class StartOfRound
     public int livingPlayers;
     public bool allPlayersDead, isChallengeFile;
     public ReverbPreset shipReverb = new ReverbPreset { name = "Ship" };
-    public bool playerObjectsExtrapolate, spectateGameOverMode;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Awake() => Instance = this;
@@ -115,9 +114,9 @@ public class StartOfRound
             HUDManager.Instance.weightCounter.text = Mathf.RoundToInt((me.carryWeight - 1f) * 100f) + " lb";
     }
 
-    public void SetPlayerObjectExtrapolate(bool enable) => playerObjectsExtrapolate = enable;
+    public void SetPlayerObjectExtrapolate(bool enable) { }
 
-    public void SetSpectateCameraToGameOverMode(bool enableGameOver, PlayerControllerB localPlayer) => spectateGameOverMode = enableGameOver;
+    public void SetSpectateCameraToGameOverMode(bool enableGameOver, PlayerControllerB localPlayer) { }
 }
 
 public class RoundManager
@@ -253,9 +252,8 @@ public class SoundManager
     public bool alternateEarsRinging;
     public float earsRingingTimer;
     public float[] playerVoicePitchTargets = { 1f, 1f, 1f, 1f };
-    public float[] playerVoicePitches = { 1f, 1f, 1f, 1f };
 
-    public void SetPlayerPitch(float pitch, int playerObjectNum) => playerVoicePitches[playerObjectNum] = pitch;
+    public void SetPlayerPitch(float pitch, int playerObjectNum) { }
 }
 
 public class IngamePlayerSettings

@@ -60,7 +60,6 @@ public class Terminal
     public Item[] buyableItemsList = new Item[0];
     public int groupCredits;
     public List<int> orderedItemsFromTerminal = new List<int>();
-    public bool terminalInUse;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Awake()
@@ -72,7 +71,6 @@ public class Terminal
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void BeginUsingTerminal()
     {
-        terminalInUse = true;
         if (startNode != null) LoadNewNode(startNode);
     }
 

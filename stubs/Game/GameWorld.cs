@@ -2,7 +2,6 @@
 using System.Collections.Generic;
 using System.Linq;
 using BepInEx.Bootstrap;
-using Frailty.Manager;
 using Frailty.Patches;
 using GameNetcodeStuff;
 using TMPro;
@@ -27,7 +26,6 @@ public static class GameWorld
         NetworkManager.Shutdown();
         EngineLoop.Reset();
         Chainloader.PluginInfos.Clear();
-        HealthSync.Sent.Clear();
         HUDPatch.conditionHud = null;
         GameNetworkManager.Instance = null;
         StartOfRound.Instance = null;
@@ -60,7 +58,6 @@ public static class GameWorld
             currentLevel = new SelectableLevel
             {
                 levelID = 1,
-                PlanetName = "Testing Grounds",
                 spawnableScrap = { new SpawnableItemWithRarity(pills, 30), new SpawnableItemWithRarity(axle, 20) },
             },
         };

@@ -14,13 +14,8 @@ namespace CustomHUD
     {
         public class Entry
         {
-            public Sprite icon;
-            public bool flag;
-            public Color background;
             public string value;
-            public Color valueColor;
             public string title;
-            public string description;
         }
 
         // Whether the panel is up; settable so a test can take it away.
@@ -33,7 +28,7 @@ namespace CustomHUD
 
         public static void Show(string id, Sprite icon, bool flag, Color background, string value, Color valueColor, string title, string description)
         {
-            Shown[id] = new Entry { icon = icon, flag = flag, background = background, value = value, valueColor = valueColor, title = title, description = description };
+            Shown[id] = new Entry { value = value, title = title };
         }
 
         public static void SetExtraHealth(float amount) => ExtraHealth = amount;

@@ -21,9 +21,9 @@ namespace MoreShipUpgrades.Managers
 
     public class UpgradeBus
     {
-        public static UpgradeBus Instance { get; set; } = new UpgradeBus();
+        public static UpgradeBus Instance { get; } = new UpgradeBus();
 
-        public PluginConfig PluginConfiguration { get; set; } = new PluginConfig();
+        public PluginConfig PluginConfiguration { get; } = new PluginConfig();
     }
 }
 
@@ -31,7 +31,7 @@ namespace MoreShipUpgrades.Configuration
 {
     public class PluginConfig
     {
-        public DeeperPocketsConfig DeeperPocketsConfiguration { get; set; } = new DeeperPocketsConfig();
+        public DeeperPocketsConfig DeeperPocketsConfiguration { get; } = new DeeperPocketsConfig();
     }
 
     // Extra hand slots: InitialEffect when bought, plus IncrementalEffect per level.

@@ -9,8 +9,7 @@ namespace UnityEngine
 {
     public enum HideFlags
     {
-        None = 0, HideInHierarchy = 1, HideInInspector = 2, DontSaveInEditor = 4, NotEditable = 8,
-        DontSaveInBuild = 16, DontUnloadUnusedAsset = 32, DontSave = 52, HideAndDontSave = 61
+        None = 0, HideAndDontSave = 61
     }
 
     public class Object
@@ -68,11 +67,6 @@ namespace UnityEngine
             // Unity destroys at the end of the frame; outside a frame step there is nothing to wait for.
             if (EngineLoop.stepping) { obj.dying = true; EngineLoop.pending.Add(obj); }
             else Kill(obj);
-        }
-
-        public static void DestroyImmediate(Object obj)
-        {
-            if (!Dead(obj)) Kill(obj);
         }
 
         internal static void Kill(Object obj)
@@ -222,8 +216,6 @@ namespace UnityEngine
         internal Transform m_transform;
         internal bool m_active = true;
 
-        public GameObject() : this("New Game Object") { }
-
         public GameObject(string name) : this(name, typeof(Transform), false) { }
 
         public GameObject(string name, params Type[] components)
@@ -290,8 +282,6 @@ namespace UnityEngine
             foreach (Component c in components) if (c is T t) return t;
             return default;
         }
-
-        public Component GetComponent(Type type) => components.Find(type.IsInstanceOfType);
 
         public T[] GetComponents<T>()
         {
@@ -375,11 +365,9 @@ namespace UnityEngine
 
         public GameObject gameObject => m_go;
         public Transform transform => m_go?.m_transform;
-        public string tag { get => m_go.tag; set => m_go.tag = value; }
+        public string tag => m_go.tag;
 
         public T GetComponent<T>() => m_go.GetComponent<T>();
-        public Component GetComponent(Type type) => m_go.GetComponent(type);
-        public T[] GetComponents<T>() => m_go.GetComponents<T>();
         public T GetComponentInChildren<T>(bool includeInactive = false) => m_go.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => m_go.GetComponentsInChildren<T>(includeInactive);
         public T GetComponentInParent<T>() => m_go.GetComponentInParent<T>();
@@ -414,8 +402,6 @@ namespace UnityEngine
                 if (awoken) EngineLoop.Refresh(this);
             }
         }
-
-        public bool isActiveAndEnabled => enabledCalled;
     }
 
     public class MonoBehaviour : Behaviour
@@ -433,13 +419,6 @@ namespace UnityEngine
             EngineLoop.Advance(co);
             return co;
         }
-
-        public void StopCoroutine(Coroutine routine)
-        {
-            if (routine != null) routine.done = true;
-        }
-
-        public void StopAllCoroutines() => EngineLoop.StopAll(this);
     }
 
     public class ScriptableObject : Object
@@ -496,9 +475,6 @@ namespace UnityEngine
         internal static readonly List<MonoBehaviour> behaviours = new List<MonoBehaviour>();
         internal static readonly List<Coroutine> coroutines = new List<Coroutine>();
         internal static readonly List<Object> pending = new List<Object>();
-
-        /// <summary>Exceptions thrown by magic methods, coroutines and message handlers (Unity logs them and goes on).</summary>
-        public static readonly List<Exception> Errors = new List<Exception>();
 
         private static readonly Dictionary<Type, Dictionary<string, MethodInfo>> magic = new Dictionary<Type, Dictionary<string, MethodInfo>>();
 
@@ -564,17 +540,13 @@ namespace UnityEngine
             behaviours.Clear();
             coroutines.Clear();
             pending.Clear();
-            Errors.Clear();
             now = 0;
             Time.deltaTime = 0f;
             Time.frameCount = 0;
         }
 
-        internal static void Log(Exception e)
-        {
-            Errors.Add(e);
-            Console.Error.WriteLine(e);
-        }
+        // Exceptions thrown by magic methods, coroutines and message handlers: Unity logs them and goes on.
+        internal static void Log(Exception e) => Console.Error.WriteLine(e);
 
         // Calls a parameterless magic method (any access, the most derived one) and returns what it returned.
         internal static object Call(Object target, string name)
@@ -668,11 +640,7 @@ namespace UnityEngine
             m_localScale = from.m_localScale;
         }
 
-        public Transform parent
-        {
-            get => m_parent;
-            set => SetParent(value, true);
-        }
+        public Transform parent => m_parent;
 
         public int childCount => children.Count;
         public Transform GetChild(int index) => children[index];
@@ -695,8 +663,6 @@ namespace UnityEngine
             }
             return t;
         }
-
-        public void SetParent(Transform p) => SetParent(p, true);
 
         public void SetParent(Transform p, bool worldPositionStays)
         {
@@ -738,11 +704,7 @@ namespace UnityEngine
 
         public Vector3 lossyScale => (object)m_parent == null ? m_localScale : Vector3.Scale(m_parent.lossyScale, m_localScale);
 
-        public Vector3 eulerAngles
-        {
-            get => rotation.eulerAngles;
-            set => rotation = Quaternion.Euler(value);
-        }
+        public Vector3 eulerAngles => rotation.eulerAngles;
 
         public Vector3 forward => rotation * Vector3.forward;
         public Vector3 right => rotation * Vector3.right;
@@ -767,8 +729,6 @@ namespace UnityEngine
             p = Quaternion.Inverse(m_localRotation) * (p - m_localPosition);
             return new Vector3(Div(p.x, m_localScale.x), Div(p.y, m_localScale.y), Div(p.z, m_localScale.z));
         }
-
-        public Vector3 TransformVector(Vector3 vector) => TransformPoint(vector) - TransformPoint(Vector3.zero);
 
         internal Vector3 InverseTransformVector(Vector3 vector) => InverseTransformPoint(vector) - InverseTransformPoint(Vector3.zero);
     }

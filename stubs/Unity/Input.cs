@@ -45,5 +45,5 @@ namespace UnityEngine.InputSystem
 
 namespace Unity.Collections
 {
-    public enum Allocator { Invalid = 0, None = 1, Temp = 2, TempJob = 3, Persistent = 4 }
+    public enum Allocator { Temp = 2 }
 }

@@ -6,7 +6,7 @@ using UnityEngine;
 
 namespace Unity.Netcode
 {
-    public enum NetworkDelivery { Unreliable, UnreliableSequenced, Reliable, ReliableSequenced, ReliableFragmentedSequenced }
+    public enum NetworkDelivery { Reliable, ReliableSequenced }
 
     public class NetworkManager : MonoBehaviour
     {
@@ -26,10 +26,7 @@ namespace Unity.Netcode
         public CustomMessagingManager CustomMessagingManager { get; private set; }
         public NetworkSpawnManager SpawnManager { get; } = new NetworkSpawnManager(spawned);
         public bool IsServer { get; private set; }
-        public bool IsHost { get; private set; }
-        public bool IsClient { get; private set; }
         public ulong LocalClientId { get; private set; }
-        public IReadOnlyList<ulong> ConnectedClientsIds => peers.ConvertAll(p => p.LocalClientId);
 
         // The first network manager to wake becomes the Singleton, as in a game scene.
         private void OnEnable()
@@ -62,8 +59,7 @@ namespace Unity.Netcode
         private void Begin(ulong id, bool server)
         {
             LocalClientId = id;
-            IsServer = IsHost = server;
-            IsClient = true;
+            IsServer = server;
             CustomMessagingManager = new CustomMessagingManager(this);
             if (!peers.Contains(this)) peers.Add(this);
         }
@@ -73,7 +69,7 @@ namespace Unity.Netcode
         {
             foreach (NetworkManager p in peers)
             {
-                p.IsServer = p.IsHost = p.IsClient = false;
+                p.IsServer = false;
                 p.CustomMessagingManager = null;
             }
             peers.Clear();
@@ -214,8 +210,6 @@ namespace Unity.Netcode
 
         public void RegisterNamedMessageHandler(string name, HandleNamedMessageDelegate callback) => handlers[name] = callback;
 
-        public void UnregisterNamedMessageHandler(string name) => handlers.Remove(name);
-
         public void SendNamedMessage(string messageName, ulong clientId, FastBufferWriter messageStream, NetworkDelivery networkDelivery = NetworkDelivery.ReliableSequenced)
         {
             foreach (NetworkManager p in NetworkManager.peers)
@@ -274,11 +268,6 @@ namespace Unity.Netcode
             s = new Store { data = new byte[size], max = Math.Max(size, maxSize) };
         }
 
-        public int Position => s.position;
-        public int Length => s.position;
-        public int Capacity => s.data.Length;
-        public int MaxCapacity => s.max;
-
         public unsafe void WriteValueSafe<T>(in T value) where T : unmanaged
         {
             int n = sizeof(T);
@@ -316,9 +305,6 @@ namespace Unity.Netcode
             Array.Copy(buffer, offset, data, 0, data.Length);
             s = new Store { data = data };
         }
-
-        public FastBufferReader(FastBufferWriter writer, Allocator copyAllocator, int length = -1, int offset = 0)
-            : this(writer.ToArray(), copyAllocator, length, offset) { }
 
         public int Length => s.data.Length;
         public int Position => s.position;

@@ -1,12 +1,11 @@
 // Stand-in for the Unity engine's rendering, audio, animation and physics modules, plus Core RP (UnityEngine.Rendering) and HDRP volume types.
 using System;
 using System.Collections.Generic;
-using System.Reflection;
 using UnityEngine.Rendering;
 
 namespace UnityEngine
 {
-    public enum MotionVectorGenerationMode { Camera = 0, Object = 1, ForceNoMotion = 2 }
+    public enum MotionVectorGenerationMode { Camera = 0, ForceNoMotion = 2 }
 
     public class Shader : Object
     {
@@ -50,70 +49,22 @@ namespace UnityEngine
 
     public class Sprite : Object
     {
-        public Texture2D texture { get; private set; }
-        public Rect rect { get; private set; }
-        public Vector2 pivot { get; private set; }
-        public float pixelsPerUnit { get; private set; }
-
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit = 100f)
-            => new Sprite { texture = texture, rect = rect, pivot = pivot, pixelsPerUnit = pixelsPerUnit };
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit = 100f) => new Sprite();
     }
 
     public class Mesh : Object
     {
-        private readonly List<Vector2>[] uvs = new List<Vector2>[8];
-        private readonly List<int[]> submeshes = new List<int[]>();
-
         public Vector3[] vertices { get; set; } = new Vector3[0];
-        public Vector3[] normals { get; set; } = new Vector3[0];
         public Bounds bounds { get; set; }
         public int vertexCount => vertices.Length;
-        public int subMeshCount => submeshes.Count;
-
-        public Vector2[] uv
-        {
-            get => uvs[0]?.ToArray() ?? new Vector2[0];
-            set => uvs[0] = new List<Vector2>(value);
-        }
-
-        public int[] triangles
-        {
-            get
-            {
-                var all = new List<int>();
-                foreach (int[] s in submeshes) all.AddRange(s);
-                return all.ToArray();
-            }
-            set { submeshes.Clear(); submeshes.Add((int[])value.Clone()); }
-        }
 
         public void SetVertices(List<Vector3> inVertices) => vertices = inVertices.ToArray();
-        public void SetNormals(List<Vector3> inNormals) => normals = inNormals.ToArray();
-        public void SetUVs(int channel, List<Vector2> uvs) => this.uvs[channel] = new List<Vector2>(uvs);
-        public void GetUVs(int channel, List<Vector2> uvs) { uvs.Clear(); if (this.uvs[channel] != null) uvs.AddRange(this.uvs[channel]); }
-        public int[] GetTriangles(int submesh) => (int[])submeshes[submesh].Clone();
+        public void SetNormals(List<Vector3> inNormals) { }
+        public void SetUVs(int channel, List<Vector2> uvs) { }
 
-        public void SetTriangles(List<int> triangles, int submesh)
-        {
-            while (submeshes.Count <= submesh) submeshes.Add(new int[0]);
-            submeshes[submesh] = triangles.ToArray();
-        }
+        public void SetTriangles(List<int> triangles, int submesh) { }
 
-        // Area-weighted face normals summed at each vertex.
-        public void RecalculateNormals()
-        {
-            var n = new Vector3[vertices.Length];
-            int[] t = triangles;
-            for (int i = 0; i + 2 < t.Length; i += 3)
-            {
-                Vector3 f = Vector3.Cross(vertices[t[i + 1]] - vertices[t[i]], vertices[t[i + 2]] - vertices[t[i]]);
-                n[t[i]] += f;
-                n[t[i + 1]] += f;
-                n[t[i + 2]] += f;
-            }
-            for (int i = 0; i < n.Length; i++) n[i] = n[i].normalized;
-            normals = n;
-        }
+        public void RecalculateNormals() { }
 
         public void RecalculateBounds()
         {
@@ -133,7 +84,6 @@ namespace UnityEngine
         private readonly Dictionary<string, Color> colors = new Dictionary<string, Color>();
         private readonly Dictionary<string, float> floats = new Dictionary<string, float>();
         private readonly Dictionary<string, Texture> textures = new Dictionary<string, Texture>();
-        private readonly List<string> keywords = new List<string>();
 
         public Material(Shader shader) { this.shader = shader; }
 
@@ -144,40 +94,29 @@ namespace UnityEngine
             foreach (var kv in source.colors) colors[kv.Key] = kv.Value;
             foreach (var kv in source.floats) floats[kv.Key] = kv.Value;
             foreach (var kv in source.textures) textures[kv.Key] = kv.Value;
-            keywords.AddRange(source.keywords);
         }
 
-        public Shader shader { get; set; }
-        public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
-        public string[] shaderKeywords => keywords.ToArray();
+        public Shader shader { get; }
 
         public bool HasProperty(string name)
             => declared.Contains(name) || colors.ContainsKey(name) || floats.ContainsKey(name) || textures.ContainsKey(name);
 
         public void SetColor(string name, Color value) => colors[name] = value;
-        public Color GetColor(string name) => colors.TryGetValue(name, out Color c) ? c : default;
         public void SetFloat(string name, float value) => floats[name] = value;
-        public float GetFloat(string name) => floats.TryGetValue(name, out float f) ? f : 0f;
         public void SetTexture(string name, Texture value) => textures[name] = value;
         public Texture GetTexture(string name) => textures.TryGetValue(name, out Texture t) ? t : null;
 
-        public void EnableKeyword(string keyword)
-        {
-            if (!keywords.Contains(keyword)) keywords.Add(keyword);
-        }
+        public void EnableKeyword(string keyword) { }
     }
 
     public class AudioClip : Object
     {
         private float[] data;
 
-        public int samples { get; private set; }
         public int channels { get; private set; }
-        public int frequency { get; private set; }
-        public float length => frequency > 0 ? (float)samples / frequency : 0f;
 
         public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream)
-            => new AudioClip { name = name, samples = lengthSamples, channels = channels, frequency = frequency, data = new float[lengthSamples * channels] };
+            => new AudioClip { name = name, channels = channels, data = new float[lengthSamples * channels] };
 
         // Offsets count sample frames (one value per channel each).
         public bool SetData(float[] data, int offsetSamples)
@@ -202,9 +141,6 @@ namespace UnityEngine
         /// <summary>Stand-in: every clip played through PlayOneShot, in order.</summary>
         public List<AudioClip> played = new List<AudioClip>();
 
-        public AudioClip clip { get; set; }
-        public float volume { get; set; } = 1f;
-
         public void PlayOneShot(AudioClip clip, float volumeScale = 1f)
         {
             if (clip != null) played.Add(clip);
@@ -219,7 +155,7 @@ namespace UnityEngine
 
     public class Camera : Behaviour
     {
-        public float fieldOfView { get; set; } = 60f;
+        public float fieldOfView { get; } = 60f;
 
         /// <summary>Stand-in driver: raises beginCameraRendering then endCameraRendering for this camera.</summary>
         public void Render() => RenderPipelineManager.Render(this);
@@ -238,7 +174,6 @@ namespace UnityEngine
     public class Renderer : Component
     {
         private Material[] shared = new Material[0];
-        private bool instanced;
 
         public bool enabled { get; set; } = true;
         public ShadowCastingMode shadowCastingMode { get; set; } = ShadowCastingMode.On;
@@ -247,7 +182,7 @@ namespace UnityEngine
         public Material[] sharedMaterials
         {
             get => (Material[])shared.Clone();
-            set { shared = value == null ? new Material[0] : (Material[])value.Clone(); instanced = false; }
+            set => shared = value == null ? new Material[0] : (Material[])value.Clone();
         }
 
         public Material sharedMaterial
@@ -255,41 +190,15 @@ namespace UnityEngine
             get => shared.Length > 0 ? shared[0] : null;
             set => sharedMaterials = new[] { value };
         }
-
-        // The first read gives this renderer its own copies, as Unity does.
-        public Material[] materials
-        {
-            get
-            {
-                if (!instanced)
-                {
-                    for (int i = 0; i < shared.Length; i++)
-                        if (shared[i] != null) shared[i] = new Material(shared[i]) { name = shared[i].name + " (Instance)" };
-                    instanced = true;
-                }
-                return (Material[])shared.Clone();
-            }
-            set => sharedMaterials = value;
-        }
-
-        public Material material
-        {
-            get { Material[] m = materials; return m.Length > 0 ? m[0] : null; }
-            set => sharedMaterial = value;
-        }
     }
 
     public class MeshRenderer : Renderer { }
 
-    public class SkinnedMeshRenderer : Renderer
-    {
-        public Mesh sharedMesh { get; set; }
-    }
+    public class SkinnedMeshRenderer : Renderer { }
 
     public class MeshFilter : Component
     {
         public Mesh sharedMesh { get; set; }
-        public Mesh mesh { get => sharedMesh; set => sharedMesh = value; }
     }
 
     public class Collider : Component
@@ -303,42 +212,24 @@ namespace UnityEngine
         public Vector3 size { get; set; } = Vector3.one;
     }
 
-    public enum CollisionFlags { None = 0, Sides = 1, Above = 2, Below = 4 }
-
     public class CharacterController : Collider
     {
-        public Vector3 velocity { get; private set; }
-
-        // No collision here: the body moves and its velocity is the motion over the frame time.
-        public CollisionFlags Move(Vector3 motion)
-        {
-            transform.position += motion;
-            velocity = Time.deltaTime > 0f ? motion / Time.deltaTime : Vector3.zero;
-            return CollisionFlags.None;
-        }
+        public Vector3 velocity { get; }
     }
 
     public class Rigidbody : Component
     {
-        public Vector3 position { get => transform.position; set => transform.position = value; }
+        public Vector3 position => transform.position;
     }
 
     public struct RaycastHit
     {
         public Collider collider { get; internal set; }
-        public Vector3 point { get; internal set; }
-        public float distance { get; internal set; }
-        public Transform transform => collider != null ? collider.transform : null;
     }
 
     public struct LayerMask
     {
         private static readonly string[] names = Names();
-
-        public int value { get; set; }
-
-        public static implicit operator int(LayerMask mask) => mask.value;
-        public static implicit operator LayerMask(int value) => new LayerMask { value = value };
 
         private static string[] Names()
         {
@@ -349,7 +240,6 @@ namespace UnityEngine
         }
 
         public static int NameToLayer(string layerName) => Array.IndexOf(names, layerName);
-        public static string LayerToName(int layer) => layer >= 0 && layer < 32 ? names[layer] ?? "" : "";
     }
 
     public static class Physics
@@ -373,7 +263,7 @@ namespace UnityEngine
                     continue;
                 if (near < 0f || near > best) continue;
                 best = near;
-                hitInfo = new RaycastHit { collider = box, point = ray.GetPoint(near), distance = near };
+                hitInfo = new RaycastHit { collider = box };
             }
             return hitInfo.collider != null;
         }
@@ -394,7 +284,7 @@ namespace UnityEngine.Rendering
 {
     public struct ScriptableRenderContext { }
 
-    public enum ShadowCastingMode { Off = 0, On = 1, TwoSided = 2, ShadowsOnly = 3 }
+    public enum ShadowCastingMode { Off = 0, On = 1 }
 
     public static class RenderPipelineManager
     {
@@ -421,37 +311,14 @@ namespace UnityEngine.Rendering
         public bool active = true;
     }
 
-    public abstract class VolumeParameter
+    public class VolumeParameter<T>
     {
-        public bool overrideState;
-    }
-
-    public class VolumeParameter<T> : VolumeParameter
-    {
-        protected T m_Value;
-
-        public VolumeParameter(T value = default, bool overrideState = false)
-        {
-            m_Value = value;
-            this.overrideState = overrideState;
-        }
-
-        public virtual T value { get => m_Value; set => m_Value = value; }
-
-        public void Override(T x)
-        {
-            overrideState = true;
-            value = x;
-        }
+        public void Override(T x) { }
     }
 
     public class MinFloatParameter : VolumeParameter<float>
     {
-        public float min;
-
-        public MinFloatParameter(float value, float min, bool overrideState = false) : base(value, overrideState) { this.min = min; }
-
-        public override float value { get => m_Value; set => m_Value = Mathf.Max(value, min); }
+        public MinFloatParameter(float value, float min) { }
     }
 
     public class VolumeProfile : ScriptableObject
@@ -464,9 +331,6 @@ namespace UnityEngine.Rendering
         {
             if (Has<T>()) throw new InvalidOperationException("Component already exists in the volume");
             T c = ScriptableObject.CreateInstance<T>();
-            if (overrides)
-                foreach (FieldInfo f in typeof(T).GetFields(BindingFlags.Instance | BindingFlags.Public))
-                    if (f.GetValue(c) is VolumeParameter p) p.overrideState = true;
             components.Add(c);
             return c;
         }
@@ -475,11 +339,11 @@ namespace UnityEngine.Rendering
 
 namespace UnityEngine.Rendering.HighDefinition
 {
-    public enum DepthOfFieldMode { Off = 0, UsePhysicalCamera = 1, Manual = 2 }
+    public enum DepthOfFieldMode { Off = 0, Manual = 2 }
 
     public sealed class DepthOfFieldModeParameter : VolumeParameter<DepthOfFieldMode>
     {
-        public DepthOfFieldModeParameter(DepthOfFieldMode value, bool overrideState = false) : base(value, overrideState) { }
+        public DepthOfFieldModeParameter(DepthOfFieldMode value) { }
     }
 
     public sealed class DepthOfField : VolumeComponent

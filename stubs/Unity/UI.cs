@@ -90,11 +90,10 @@ namespace TMPro
 
     public enum TextAlignmentOptions
     {
-        TopLeft = 257, Top = 258, TopRight = 260, Left = 513, Center = 514, Right = 516,
-        BottomLeft = 1025, Bottom = 1026, BottomRight = 1028
+        TopLeft = 257, Bottom = 1026
     }
 
-    public enum TextOverflowModes { Overflow = 0, Ellipsis = 1, Masking = 2, Truncate = 3, ScrollRect = 4, Page = 5, Linked = 6 }
+    public enum TextOverflowModes { Overflow = 0 }
 
     public class TMP_FontAsset : ScriptableObject { }
 
