@@ -21,12 +21,7 @@ namespace FrailtyMedical.Tests
         // each a valid 16-bit mono PCM WAV of two silent samples.
         internal static void WriteSounds(string folder)
         {
-            foreach (string name in KitSounds)
-            {
-                using var w = new BinaryWriter(File.Create(Path.Combine(folder, name + ".wav")));
-                w.Write("RIFF"u8); w.Write(40); w.Write("WAVEfmt "u8); w.Write(16); w.Write((short)1); w.Write((short)1);
-                w.Write(8000); w.Write(16000); w.Write((short)2); w.Write((short)16); w.Write("data"u8); w.Write(4); w.Write(0);
-            }
+            foreach (string name in KitSounds) File.WriteAllBytes(Path.Combine(folder, name + ".wav"), ItemsTests.Wav(0, 0));
         }
 
         private static bool Finite(Vector3 v) => float.IsFinite(v.x) && float.IsFinite(v.y) && float.IsFinite(v.z);

@@ -54,7 +54,7 @@ namespace FrailtyMedical.Tests
         }
 
         // 16-bit mono PCM at 8 kHz.
-        private static byte[] Wav(params short[] samples)
+        internal static byte[] Wav(params short[] samples)
         {
             var m = new MemoryStream();
             var w = new BinaryWriter(m);
