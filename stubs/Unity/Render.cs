@@ -49,7 +49,9 @@ namespace UnityEngine
 
     public class Sprite : Object
     {
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit = 100f) => new Sprite();
+        public Texture2D texture { get; private set; }
+
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit = 100f) => new Sprite { texture = texture };
     }
 
     public class Mesh : Object
@@ -58,11 +60,16 @@ namespace UnityEngine
         public Bounds bounds { get; set; }
         public int vertexCount => vertices.Length;
 
-        public void SetVertices(List<Vector3> inVertices) => vertices = inVertices.ToArray();
-        public void SetNormals(List<Vector3> inNormals) { }
-        public void SetUVs(int channel, List<Vector2> uvs) { }
+        // What the mesh is given is held; one submesh and the first UV channel are all the plug-in makes.
+        public Vector3[] normals { get; private set; } = new Vector3[0];
+        public Vector2[] uv { get; private set; } = new Vector2[0];
+        public int[] triangles { get; private set; } = new int[0];
 
-        public void SetTriangles(List<int> triangles, int submesh) { }
+        public void SetVertices(List<Vector3> inVertices) => vertices = inVertices.ToArray();
+        public void SetNormals(List<Vector3> inNormals) => normals = inNormals.ToArray();
+        public void SetUVs(int channel, List<Vector2> uvs) { if (channel == 0) uv = uvs.ToArray(); }
+
+        public void SetTriangles(List<int> triangles, int submesh) => this.triangles = triangles.ToArray();
 
         public void RecalculateNormals() { }
 

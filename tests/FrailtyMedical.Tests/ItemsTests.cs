@@ -140,7 +140,10 @@ namespace FrailtyMedical.Tests
             // The files were written before the world started (World.Ensure): Make runs once and the folder is listed once.
             GrabbableObject steroids = World.Hold("Steroids");
             Transform model = steroids.transform.Find("Model");
-            Assert.Equal(4, model.GetComponent<MeshFilter>().sharedMesh.vertexCount);
+            Mesh mesh = model.GetComponent<MeshFilter>().sharedMesh;
+            Assert.Equal(4, mesh.vertexCount);
+            // The quad face comes in as two triangles.
+            Assert.Equal(6, mesh.triangles.Length);
             Assert.Same(model.GetComponent<MeshRenderer>(), steroids.mainObjectRenderer);
             Assert.Equal(Png(), ((Texture2D)steroids.mainObjectRenderer.sharedMaterial.GetTexture("_BaseColorMap")).LoadedData);
             var samples = new float[4];
