@@ -113,6 +113,9 @@ namespace FrailtyMedical.Tests
                 EngineLoop.Run(5.5f, 0.25f);
                 Assert.True(p1.isPlayerDead);
                 Assert.True(Revive.IsGone(p1));
+                // The others are told: the client peer got the Gone message for player 0.
+                var gone = Assert.Single(GameWorld.Client.CustomMessagingManager.Received, m => m.name == "Tobin.FrailtyMedical.Gone");
+                Assert.Equal(0, System.BitConverter.ToInt32(gone.data));
                 Assert.Equal("Player1 - can't be revived today", p1.deadBody.GetComponentInChildren<ScanNodeProperties>().headerText);
                 Assert.False(BunkbedController.CanRevive(0, false));
                 Assert.Null(defib.FindBody());
