@@ -14,21 +14,9 @@ namespace FrailtyMedical.Tests
 
         public EffectsTests() => World.Fresh();
 
-        // Pressed with Player1 turned from Player2, so a pen is for themselves; returns the use's time.
-        private static float Begin(string name)
-        {
-            var item = World.Hold(name);
-            P.transform.rotation = Quaternion.Euler(0f, 180f, 0f);
-            try { GameWorld.PressUse(P); }
-            finally { P.transform.rotation = Quaternion.identity; }
-            return MedDefs.UseTime(MedDefs.Find(item.itemProperties), false);
-        }
+        private static float Begin(string name) => World.Press(World.Hold(name));
 
-        private static void Use(string name)
-        {
-            EngineLoop.Run(Begin(name) + 0.1f);
-            GameWorld.ReleaseUse(P);
-        }
+        private static void Use(string name) => World.Use(name);
 
         [Theory, InlineData(true), InlineData(false)]
         public void BandageSlowsFatalBleedingOrStopsBleedingAndLacerationsThenHeals(bool fatal)

@@ -32,10 +32,7 @@ namespace FrailtyMedical.Tests
         public void AUsedItemDroppedOnTheShipIsSavedAndMatchedBackOnLoad()
         {
             var p = GameWorld.Players[0];
-            var item = World.Hold("Bandage");
-            GameWorld.PressUse(p);
-            EngineLoop.Run(MedConfig.Instance.BandageTime.Value + 0.1f);
-            GameWorld.ReleaseUse(p);
+            var item = World.Use("Bandage");
             p.isInHangarShipRoom = true;
             GameWorld.Drop(p);
             GameNetworkManager.Instance.SaveItemsInShip();

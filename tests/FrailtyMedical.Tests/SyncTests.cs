@@ -64,11 +64,7 @@ namespace FrailtyMedical.Tests
         [Fact]
         public void ALateClientGetsTheSpentCountsAndTheGoneList()
         {
-            var p = GameWorld.Players[0];
-            var item = World.Hold("Bandage");
-            GameWorld.PressUse(p);
-            EngineLoop.Run(MedConfig.Instance.BandageTime.Value + 0.1f);
-            GameWorld.ReleaseUse(p);
+            var item = World.Use("Bandage");
             Revive.SetGone(1);
             try
             {

@@ -68,5 +68,24 @@ namespace FrailtyMedical.Tests
             EngineLoop.Step();
             return item;
         }
+
+        // Player1 presses the use button on the item, turned from Player2 so a pen is for themselves; gives the use's time.
+        public static float Press(GrabbableObject item)
+        {
+            var p = GameWorld.Players[0];
+            p.transform.rotation = Quaternion.Euler(0f, 180f, 0f);
+            try { GameWorld.PressUse(p); }
+            finally { p.transform.rotation = Quaternion.identity; }
+            return MedDefs.UseTime(MedDefs.Find(item.itemProperties), false);
+        }
+
+        // Player1 holds a new item and uses it once to the end.
+        public static GrabbableObject Use(string itemName)
+        {
+            var item = Hold(itemName);
+            EngineLoop.Run(Press(item) + 0.1f);
+            GameWorld.ReleaseUse(GameWorld.Players[0]);
+            return item;
+        }
     }
 }
