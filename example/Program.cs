@@ -1,6 +1,7 @@
 // The example host: builds the game's world through the stand-ins, loads the plug-in the way BepInEx does, makes the
 // game's start-up calls, then reads lines. A plain line is typed into the terminal; a line starting with '/' drives the
-// local player: /hold <item>, /use (click), /press, /release, /wait <seconds>, /damage <n>, /status.
+// local player: /hold <item>, /use (click), /press, /release, /wait <seconds>, /damage <n>, /turn <degrees>,
+// /condition <Type> <seconds> (the Frailty mod's part: an injury), /status.
 using System;
 using System.Globalization;
 using System.IO;
@@ -40,6 +41,14 @@ while ((line = Console.ReadLine()) != null)
         case "release": GameWorld.ReleaseUse(me); break;
         case "wait": EngineLoop.Run(float.Parse(arg, CultureInfo.InvariantCulture)); break;
         case "damage": me.DamagePlayer(int.Parse(arg)); EngineLoop.Step(); break;
+        case "turn": me.transform.rotation = Quaternion.Euler(0f, float.Parse(arg, CultureInfo.InvariantCulture), 0f); EngineLoop.Step(); break;
+        case "condition":
+            string[] c = arg.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+            if (c.Length != 2 || !Enum.TryParse(c[0], out ConditionType type) || !Enum.IsDefined(typeof(ConditionType), type))
+            { Console.WriteLine("Usage: /condition <ConditionType> <seconds>, e.g. /condition BleedingWound 30"); break; }
+            ConditionManager.For(me).AddCondition(type, float.Parse(c[1], CultureInfo.InvariantCulture));
+            EngineLoop.Step();
+            break;
         case "status":
             var held = me.currentlyHeldObjectServer;
             var scan = held != null ? held.GetComponentInChildren<ScanNodeProperties>(true) : null;

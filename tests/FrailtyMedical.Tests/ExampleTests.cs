@@ -30,9 +30,11 @@ namespace FrailtyMedical.Tests
         }
 
         [Fact]
-        public void BuyingBandagesAtTheTerminalChargesTheConfiguredPrice()
+        public void BuyingBandagesAtTheTerminalChargesTheConfiguredPriceAndTheHostLinesUseItems()
         {
-            string output = Run("buy bandage\nconfirm\n/status\nbandage 3\nconfirm\n/status\n");
+            string output = Run("buy bandage\nconfirm\n/status\nbandage 3\nconfirm\n/status\n"
+                + "/condition BleedingWound 30\n/hold bandage\n/press\n/wait 7\n/release\n/status\n"
+                + "/turn 180\n/hold steroids\n/use\n/wait 4\n/status\n/condition Nope 5\n/status\n");
             World.Ensure();
             int price = MedConfig.Instance.PriceBandage.Value;
             Assert.Contains("You have requested to order Bandage. Amount: 1.", output);
@@ -40,6 +42,13 @@ namespace FrailtyMedical.Tests
             Assert.Contains("Ordered 1 Bandage. Your new balance is $" + (1000 - price) + ".", output);
             Assert.Contains("Total cost of items: $" + 3 * price + ".", output);
             Assert.Contains("credits " + (1000 - 4 * price), output);
+            // The bleed bandaged into a wound; facing away from Player2, the pen goes into yourself.
+            var status = output.Split('\n').Where(l => l.StartsWith("Holding") || l.StartsWith("Buffs") || l.StartsWith("Conditions")).ToList();
+            Assert.Equal("Holding: Bandage (2 uses left)", status[6].TrimEnd('\r'));
+            Assert.StartsWith("Conditions: Wounded", status[8]);
+            Assert.StartsWith("Buffs: PackMule", status[10]);
+            Assert.Contains("Usage: /condition", output);
+            Assert.Equal(5, output.Split('\n').Count(l => l.StartsWith("Health")));
         }
 
         [Fact]
