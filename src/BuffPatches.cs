@@ -48,7 +48,10 @@ internal static class BuffPatches
     [HarmonyPatch("KillPlayer"), HarmonyPostfix]
     private static void AfterKill(PlayerControllerB __instance)
     {
-        if (Local.Is(__instance) && __instance.isPlayerDead) Using.DiedMidUse();
+        if (!Local.Is(__instance) || !__instance.isPlayerDead) return;
+        // Killed while on Borrowed Time is gone for the day too; running out marks them itself.
+        if (Buffs.Has(BuffKind.BorrowedTime) && !Api.BorrowedTimeRanOut) Revive.MarkGone(__instance);
+        Using.DiedMidUse();
     }
 
     [HarmonyPatch("DamagePlayer"), HarmonyPrefix]

@@ -54,6 +54,10 @@ namespace FrailtyMedical
             else nm.CustomMessagingManager.SendNamedMessage(msg, NetworkManager.ServerClientId, w, NetworkDelivery.Reliable);
         }
 
+        // The host gets its own messages, and the copies it forwards, back (Netcode delivers to the host itself);
+        // it acted on those when it sent or forwarded them.
+        private static bool Own(ulong sender) => NM.IsServer && sender == NM.LocalClientId;
+
         // Host rebroadcast: a client's message is re-sent to everyone.
         private static void Forward(string msg, ulong sender, Action<FastBufferWriter> write, int size = 0x40)
         {
@@ -96,6 +100,7 @@ namespace FrailtyMedical
         {
             try
             {
+                if (Own(sender)) return;
                 r.ReadValueSafe(out ulong user); r.ReadValueSafe(out ulong id); r.ReadValueSafe(out int med);
                 r.ReadValueSafe(out float time); r.ReadValueSafe(out bool teammate);
                 Forward(UseMsg, sender, w =>
@@ -138,6 +143,7 @@ namespace FrailtyMedical
         {
             try
             {
+                if (Own(sender)) return;
                 r.ReadValueSafe(out int count);
                 if (count < 0 || count > (r.Length - r.Position) / (sizeof(ulong) + sizeof(int))) return;
                 ulong[] ids = new ulong[count];
@@ -298,6 +304,7 @@ namespace FrailtyMedical
         {
             try
             {
+                if (Own(sender)) return;
                 r.ReadValueSafe(out int to);
                 r.ReadValueSafe(out int from);
                 r.ReadValueSafe(out int med);
@@ -333,6 +340,7 @@ namespace FrailtyMedical
         {
             try
             {
+                if (Own(sender)) return;
                 r.ReadValueSafe(out int index);
                 Forward(GoneMsg, sender, w => w.WriteValueSafe(ref index), 8);
                 Revive.SetGone(index);
@@ -356,6 +364,7 @@ namespace FrailtyMedical
         {
             try
             {
+                if (Own(sender)) return;
                 r.ReadValueSafe(out int index); r.ReadValueSafe(out bool on);
                 Forward(LimpMsg, sender, w => { w.WriteValueSafe(ref index); w.WriteValueSafe(ref on); }, 0x10);
                 StartOfRound sr = StartOfRound.Instance;

@@ -1,5 +1,6 @@
 using System;
 using BunkbedRevive;
+using Frailty.Manager;
 using GameNetcodeStuff;
 using Unity.Netcode;
 using UnityEngine;
@@ -59,6 +60,19 @@ namespace FrailtyMedical.Tests
             Assert.Equal(50, p1.health);
             Assert.True(Buffs.Has(BuffKind.RacingHeart));
             Assert.Contains(("Epinephrine", "Player1 gave you Epinephrine."), HUDManager.Instance.tips);
+        }
+
+        // The host gets the copy it forwards to everyone back, and must not act on it a second time.
+        [Fact]
+        public void AClientsEpinephrineIntoTheHostActsOnceThere()
+        {
+            NetworkManager.SetSingleton(client);
+            World.Hold("Epinephrine", 1);
+            GameWorld.PressUse(p2);
+            EngineLoop.Run(C.TeammateUseTime.Value + 0.5f, 0.25f);
+            GameWorld.ReleaseUse(p2);
+            Assert.Single(HUDManager.Instance.tips, t => t.body == "Player2 gave you Epinephrine.");
+            Assert.Single(ConditionManager.For(p1).conditions, c => c.Type == ConditionType.Concussion);
         }
 
         [Fact]
@@ -133,6 +147,24 @@ namespace FrailtyMedical.Tests
                 C.BorrowedTimeLength.Value = length;
                 UnityEngine.Object.Destroy(defib.gameObject);
             }
+        }
+
+        [Fact]
+        public void KilledWhileOnBorrowedTimeTheyAreGoneForTheDay()
+        {
+            LookAtBody();
+            InjectTheBody();
+            Assert.True(Buffs.Has(BuffKind.BorrowedTime));
+            p1.DamagePlayer(100);
+            Assert.True(p1.isPlayerDead);
+            Assert.True(Revive.IsGone(p1));
+            Assert.False(BunkbedController.CanRevive(0, false));
+            NetworkManager.SetSingleton(client);
+            World.Hold("Morphine", 1);
+            EngineLoop.Step();
+            Assert.DoesNotContain("Revive", Tip);
+            InjectTheBody();
+            Assert.True(p1.isPlayerDead);
         }
 
         [Fact]
