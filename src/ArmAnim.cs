@@ -24,15 +24,13 @@ namespace FrailtyMedical
         public float End => Times[Times.Length - 1];
 
         // The clips' art (the prop, its hold and use clips, its grip root) is missing, so every
-        // clip is the placeholder (see Kit): the rest pose held from 0.1 to 0.9, which AnimWeight
-        // eases in before and out after, with the item gripped at the hand.
+        // clip is the placeholder (see Kit): keys from 0.1 to 0.9, which AnimWeight eases in
+        // before and out after, turning no bone, with the item gripped at the hand.
         public ArmAnim(GameObject prop, string holdClip, string useClip, GameObject gripRoot = null)
         {
             Times = new[] { 0.1f, 0.9f };
-            Bones = Kit.RestBones;
-            Rotations = new float[Bones.Length][];
-            for (int b = 0; b < Bones.Length; b++)
-                Rotations[b] = new[] { 0f, 0f, 0f, 1f, 0f, 0f, 0f, 1f };
+            Bones = new string[0];
+            Rotations = new float[0][];
             ItemPos = Vector3.zero;
             ItemRot = Quaternion.identity;
         }

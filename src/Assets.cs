@@ -159,7 +159,8 @@ namespace FrailtyMedical
                     continue;
                 }
                 // x is mirrored, as Unity's own importer does, to turn OBJ's right-handed space
-                // into Unity's left-handed one; that also makes the winding face outward.
+                // into Unity's left-handed one; the mirror reverses the winding, so each fan
+                // triangle takes its corners in reverse to keep facing outward.
                 switch (p[0])
                 {
                     case "v": v.Add(new Vector3(-F(p[1]), F(p[2]), F(p[3]))); break;
@@ -169,8 +170,8 @@ namespace FrailtyMedical
                         for (int i = 3; i < p.Length; i++)
                         {
                             tris.Add(Corner(p[1]));
-                            tris.Add(Corner(p[i - 1]));
                             tris.Add(Corner(p[i]));
+                            tris.Add(Corner(p[i - 1]));
                         }
                         break;
                 }

@@ -2,23 +2,16 @@ using UnityEngine;
 namespace FrailtyMedical
 {
 	// What the arm clips were made with: the Syringe and the Gauze the Inject and
-	// Bandage clips hold, the bones of the rest pose, and the First Aid Kit take's
-	// timings. Their art is missing, so all of it is placeholder: Syringe and
-	// Gauze are blank GameObjects, hidden under a hidden root, the clips hold the
-	// rest pose, and the take's beats are spaced out in their order.
+	// Bandage clips hold, and the First Aid Kit take's timings. Their art is
+	// missing, so all of it is placeholder: Syringe and Gauze are blank
+	// GameObjects, hidden under a hidden root, the clips turn no bone, so the arms
+	// stay as they are, and the take's beats are spaced out in their order.
 	internal static class Kit
 	{
 		private static readonly GameObject root = Hidden("FrailtyMedical.Kit", null);
 		// Parented here at once: ArmAnims reads Syringe's parent when it first loads.
 		internal static readonly GameObject Syringe = Hidden("Syringe", root.transform);
 		internal static readonly GameObject Gauze = Hidden("Gauze", root.transform);
-
-		// The bones PoseDebug logs; identity local rotations stand for their rest pose.
-		internal static readonly string[] RestBones =
-		{
-			"spine.003", "shoulder.L", "arm.L_upper", "arm.L_lower", "hand.L",
-			"shoulder.R", "arm.R_upper", "arm.R_lower", "hand.R"
-		};
 
 		private static GameObject Hidden(string name, Transform parent)
 		{
@@ -41,7 +34,7 @@ namespace FrailtyMedical
 		internal static void Timings(KitSeq s)
 		{
 			s.Anim = new ArmAnim(Gauze, "Kit_Hold", "Kit_Action") { Duration = 7.4f };
-			// The rest pose from 0.3 s to 7.1 s, eased in before and out after.
+			// Keys from 0.3 s to 7.1 s, eased in before and out after.
 			s.Anim.Times = new[] { 0.3f, 7.1f };
 			s.PenPos = Vector3.zero;
 			s.PenRot = Quaternion.identity;

@@ -1,5 +1,6 @@
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using GameNetcodeStuff;
 using UnityEngine;
 using UnityEngine.Rendering;
@@ -29,18 +30,20 @@ namespace FrailtyMedical.Tests
 
         private static Volume Focus() => UnityEngine.Object.FindObjectsOfType<Volume>().FirstOrDefault(v => v.name == "FrailtyMedical NearFocus");
 
-        // Frames until the use ends; every frame the held item and every bone of the body stay finite.
-        // Gives the use's length and the highest near-focus weight seen.
-        private static float RunUse(PlayerControllerB p, GrabbableObject item, out float focus)
+        // Frames until the use ends; every frame the held item and every bone of the body stay finite, and the still
+        // bones keep their rotation. Gives the use's length and the highest near-focus weight seen.
+        private static float RunUse(PlayerControllerB p, GrabbableObject item, out float focus, params Transform[] still)
         {
             float start = Time.time;
             focus = 0f;
             Transform[] bones = p.playerBodyAnimator.GetComponentsInChildren<Transform>();
+            Quaternion[] rest = still.Select(b => b.localRotation).ToArray();
             do
             {
                 EngineLoop.Step();
                 Assert.True(Finite(item.transform.position) && Finite(item.transform.rotation), "item at " + Time.time);
                 foreach (Transform b in bones) Assert.True(Finite(b.position) && Finite(b.rotation), b.name + " at " + Time.time);
+                for (int i = 0; i < still.Length; i++) Assert.True(Quaternion.Angle(rest[i], still[i].localRotation) < 0.1f, still[i].name + " at " + Time.time);
                 if (Focus() != null) focus = Mathf.Max(focus, Focus().weight);
             } while (Using.Busy && Time.time - start < 30f);
             return Time.time - start;
@@ -51,10 +54,22 @@ namespace FrailtyMedical.Tests
         {
             PlayerControllerB p = GameWorld.Players[0];
             GrabbableObject kit = World.Hold("First Aid Kit");
+            // A rig whose rest pose isn't identity, as every real one: the body animator takes the turned bones as its
+            // pose from the next frame, and the placeholder clip leaves them as they are.
+            FieldInfo restPose = typeof(PlayerControllerB).GetField("restPose", BindingFlags.NonPublic | BindingFlags.Instance);
+            Transform[] still = p.playerBodyAnimator.GetComponentsInChildren<Transform>()
+                .Where(b => new[] { "spine.003", "shoulder.L", "arm.L_upper", "arm.L_lower", "hand.L" }.Contains(b.name)).ToArray();
+            foreach (Transform b in still) b.localRotation = Quaternion.Euler(10f, 20f, 30f);
+            restPose.SetValue(p, null);
             p.itemAudio.played.Clear();
             GameWorld.PressUse(p);
-            try { RunUse(p, kit, out float focus); Assert.Equal(1f, focus, 3); }
-            finally { GameWorld.ReleaseUse(p); }
+            try { RunUse(p, kit, out float focus, still); Assert.Equal(1f, focus, 3); }
+            finally
+            {
+                GameWorld.ReleaseUse(p);
+                foreach (Transform b in still) b.localRotation = Quaternion.identity;
+                restPose.SetValue(p, null);
+            }
             Assert.Equal(KitSounds, p.itemAudio.played.Select(c => c.name));
             EngineLoop.Run(0.5f);
             Assert.Equal(0f, Focus().weight);

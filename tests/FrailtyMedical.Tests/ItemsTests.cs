@@ -142,8 +142,13 @@ namespace FrailtyMedical.Tests
             Transform model = steroids.transform.Find("Model");
             Mesh mesh = model.GetComponent<MeshFilter>().sharedMesh;
             Assert.Equal(4, mesh.vertexCount);
-            // The quad face comes in as two triangles.
+            // The quad face comes in as two triangles, facing +z as the file's counter-clockwise corners do.
             Assert.Equal(6, mesh.triangles.Length);
+            for (int t = 0; t < 6; t += 3)
+            {
+                Vector3 a = mesh.vertices[mesh.triangles[t]], b = mesh.vertices[mesh.triangles[t + 1]], c = mesh.vertices[mesh.triangles[t + 2]];
+                Assert.True(Vector3.Cross(b - a, c - a).z > 0f);
+            }
             Assert.Same(model.GetComponent<MeshRenderer>(), steroids.mainObjectRenderer);
             Assert.Equal(Png(), ((Texture2D)steroids.mainObjectRenderer.sharedMaterial.GetTexture("_BaseColorMap")).LoadedData);
             var samples = new float[4];
