@@ -313,11 +313,11 @@ internal static class MedItems
         if (liquidSyringe)
         {
             // Syringes lie on their side, so their rest height comes from the X extent rather than
-            // Y.
+            // Z.
             item.restingRotation = new Vector3(0f, 0f, 180f);
             item.verticalOffset = Mathf.Max(0.02f, side.x * 0.5f);
         }
-        else item.verticalOffset = Mathf.Max(0.02f, side.y * 0.5f);
+        else item.verticalOffset = Mathf.Max(0.02f, side.z * 0.5f);
     }
 
     // A standalone, inactive prop of one of our models, with an optional liquid

@@ -413,7 +413,8 @@ namespace FrailtyMedical
             }
             else
             {
-                item.verticalOffset = Mathf.Max(0.02f, size.y * 0.5f);
+                // The turn stands the model's z up on the bottle's resting root.
+                item.verticalOffset = Mathf.Max(0.02f, size.z * 0.5f);
             }
         }
 

@@ -16,11 +16,12 @@ namespace FrailtyMedical.Tests
     {
         public ItemsTests() => World.Fresh();
 
-        // Art for one item (Steroids: texture and model) and the pens' grab sound, the names in mixed case.
+        // Art for Steroids (texture and model), a model for the kit and the pens' grab sound, the names in mixed case.
         internal static void WriteArt(string folder)
         {
             File.WriteAllBytes(Path.Combine(folder, "steroids.PNG"), Png());
             File.WriteAllText(Path.Combine(folder, "Steroids.obj"), "v 0 0 0\nv 0.1 0 0\nv 0.1 0.3 0\nv 0 0.3 0\nf 1 2 3 4\n");
+            File.WriteAllText(Path.Combine(folder, "FirstAidKit.obj"), "v 0 0 0\nv 0.1 0 0.08\nv 0 0.3 0\nf 1 2 3\n");
             File.WriteAllBytes(Path.Combine(folder, "PenGrab.wav"), Wav(0, 16384, -16384, 32767));
         }
 
@@ -154,6 +155,8 @@ namespace FrailtyMedical.Tests
             var samples = new float[4];
             Assert.True(steroids.itemProperties.grabSFX.GetData(samples, 0));
             Assert.Equal(new[] { 0f, 0.5f, -0.5f, 32767 / 32768f }, samples);
+            // Turned to lie on the bottle's root, the kit model's z is its height: half of 0.08, scaled by 1.3.
+            Assert.Equal(0.052f, GameWorld.Item("First Aid Kit").verticalOffset, 4);
 
             GameObject bottle = GameWorld.Item("Painkillers").spawnPrefab, antifungal = GameWorld.Item("Antifungal").spawnPrefab;
             Assert.Null(antifungal.transform.Find("Model"));
