@@ -84,17 +84,17 @@ namespace FrailtyMedical
 			{
 				foreach (var b in Buffs.All)
 				{
-					bool deb = !Buffs.IsDebuff(b.kind);
+					bool isBuff = !Buffs.IsDebuff(b.kind);
 					var col = BuffInfo.Color(b.kind);
-					var back = new Color(col.r, col.g, col.b, deb ? 0.5f : 0.22f);
+					var back = new Color(col.r, col.g, col.b, isBuff ? 0.5f : 0.22f);
 					// The number fades to 0.55 alpha in the last 5 seconds or while blinking. A
 					// blinking entry's backing also drops to 30% of its alpha.
 					float a = (b.Left <= 5f || PackMule.Blink(b)) ? 0.55f : 1f;
 					if (PackMule.Blink(b)) back.a *= 0.3f;
-					Color num = deb ? new Color(col.r, col.g, col.b, a) : new Color(1f, 1f, 1f, a);
+					Color timeColor = isBuff ? new Color(col.r, col.g, col.b, a) : new Color(1f, 1f, 1f, a);
 					// One id per buff kind, prefixed with the mod name.
-					show("FrailtyMedical." + b.kind, Assets.Icon(b.kind.ToString()), deb, back,
-						FormatTime(b.Left), num, BuffInfo.Title(b.kind), BuffInfo.Description(b.kind));
+					show("FrailtyMedical." + b.kind, Assets.Icon(b.kind.ToString()), isBuff, back,
+						FormatTime(b.Left), timeColor, BuffInfo.Title(b.kind), BuffInfo.Description(b.kind));
 				}
 				// Hidden so the panel and the fallback row never show the same buffs together.
 				IconRow.Hide();
@@ -190,16 +190,16 @@ namespace FrailtyMedical
 					? i * (IconSize + Spacing)
 					: ((i - firstLine) % PerLine) * (IconSize + Spacing) - shift / scale;
 				s.rect.anchoredPosition = new Vector2(x, n * LineStep);
-				bool isDebuff = !Buffs.IsDebuff(b.kind);
-				var col = isDebuff ? BuffInfo.Color(b.kind) : BuffInfo.Red;
-				s.frame.color = isDebuff ? new Color(col.r, col.g, col.b, 0.5f) : new Color(col.r, col.g, col.b, 0.22f);
+				bool isBuff = !Buffs.IsDebuff(b.kind);
+				var col = isBuff ? BuffInfo.Color(b.kind) : BuffInfo.Red;
+				s.frame.color = isBuff ? new Color(col.r, col.g, col.b, 0.5f) : new Color(col.r, col.g, col.b, 0.22f);
 				s.frame.sprite = FrameAnim.Current(s.frame.sprite);
 				s.icon.sprite = Assets.Icon(b.kind.ToString());
 				s.icon.enabled = s.icon.sprite != null;
 				s.value.text = Hud.FormatTime(b.Left);
 				float a = (b.Left <= 5f || PackMule.Blink(b)) ? 0.55f : 1f;
-				if (s.icon != null) s.icon.color = isDebuff ? new Color(1f, 1f, 1f, PackMule.Blink(b) ? 0.35f : 1f) : FrameAnim.Blink(1f);
-				s.value.color = isDebuff ? new Color(col.r, col.g, col.b, a) : new Color(1f, 1f, 1f, a);
+				if (s.icon != null) s.icon.color = isBuff ? new Color(1f, 1f, 1f, PackMule.Blink(b) ? 0.35f : 1f) : FrameAnim.Blink(1f);
+				s.value.color = isBuff ? new Color(col.r, col.g, col.b, a) : new Color(1f, 1f, 1f, a);
 			}
 		}
 

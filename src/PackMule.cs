@@ -220,9 +220,9 @@ namespace FrailtyMedical
                 // is showing.
                 if (!Local.Is(__instance) || __instance.cursorTip == null
                     || !__instance.cursorIcon.enabled) return;
-                string def = __instance.cursorTip.text;
-                if (string.IsNullOrEmpty(def)
-                    || (!def.StartsWith("Grab") && !def.StartsWith("Equip to belt"))) return;
+                string tip = __instance.cursorTip.text;
+                if (string.IsNullOrEmpty(tip)
+                    || (!tip.StartsWith("Grab") && !tip.StartsWith("Equip to belt"))) return;
                 GrabbableObject t = Target(__instance);
                 if (t == null) return;
                 // twoHanded already set means the hands are full under the game's own rule.

@@ -315,11 +315,11 @@ internal static class Revive
 
         try
         {
-            var def = AccessTools.TypeByName("UsualScrap.Behaviors.DefibrillatorScript");
-            if (def != null)
+            var defib = AccessTools.TypeByName("UsualScrap.Behaviors.DefibrillatorScript");
+            if (defib != null)
             {
-                var find = AccessTools.Method(def, "FindBody");
-                var revive = AccessTools.Method(def, "RevivePlayer", new[] { typeof(int), typeof(Vector3) });
+                var find = AccessTools.Method(defib, "FindBody");
+                var revive = AccessTools.Method(defib, "RevivePlayer", new[] { typeof(int), typeof(Vector3) });
                 if (find != null)
                     harmony.Patch(find, prefix: new HarmonyMethod(typeof(Revive), nameof(HideGoneBodies)),
                         finalizer: new HarmonyMethod(typeof(Revive), nameof(ShowGoneBodies)));

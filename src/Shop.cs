@@ -17,8 +17,8 @@ namespace FrailtyMedical {
             public MedDef def;
             public Item item;
             public TerminalKeyword keyword;
-            public TerminalNode node1;   // confirm prompt: CONFIRM/DENY
-            public TerminalNode node2;   // what the buy result actually shows
+            public TerminalNode confirmNode;   // confirm prompt: CONFIRM/DENY
+            public TerminalNode orderedNode;   // what the buy result actually shows
             public TerminalNode info;    // "info <item>"
             public CompatibleNoun noun;
             public CompatibleNoun infoNoun;
@@ -43,20 +43,20 @@ namespace FrailtyMedical {
         private static void Register(Terminal t) {
             Current = t;
             entries.Clear();
-            var buy = t.terminalNodes;
+            var nodes = t.terminalNodes;
             // First throws when there is no buy, confirm or deny keyword. Awake's catch logs it
             // and the page is not added.
-            buyKeyword = buy.allKeywords.First(k => k.word == "buy");
-            infoKeyword = buy.allKeywords.FirstOrDefault(k => k.word == "info");
-            TerminalKeyword confirm = buy.allKeywords.First(k => k.word == "confirm");
-            TerminalKeyword deny = buy.allKeywords.First(k => k.word == "deny");
+            buyKeyword = nodes.allKeywords.First(k => k.word == "buy");
+            infoKeyword = nodes.allKeywords.FirstOrDefault(k => k.word == "info");
+            TerminalKeyword confirm = nodes.allKeywords.First(k => k.word == "confirm");
+            TerminalKeyword deny = nodes.allKeywords.First(k => k.word == "deny");
             // canceling the order: the vanilla node behind DENY
             TerminalNode cancelled = buyKeyword.compatibleNouns[0].result.terminalOptions[1].result;
 
             // Indices into buyableItemsList are what nodes charge by. New items are only appended,
             // so the positions of existing items never shift.
             var bought = t.buyableItemsList.ToList();
-            var keywords = buy.allKeywords.ToList();
+            var keywords = nodes.allKeywords.ToList();
 
             foreach (MedDef d in MedDefs.All.Where(d => d.sold)) {
                 Item item = MedItems.ItemFor(d);
@@ -79,39 +79,39 @@ namespace FrailtyMedical {
                 // this item may already have a "buy" noun; then its nodes are reused
                 e.noun = buyKeyword.compatibleNouns.FirstOrDefault(n => n.noun == e.keyword);
                 if (e.noun != null) {
-                    e.node1 = e.noun.result;
+                    e.confirmNode = e.noun.result;
                     // Option 0 is CONFIRM, as in the nodes built below.
-                    e.node2 = e.node1.terminalOptions[0].result;
+                    e.orderedNode = e.confirmNode.terminalOptions[0].result;
                 } else {
-                    e.node2 = ScriptableObject.CreateInstance<TerminalNode>();
-                    e.node2.name = "FrailtyMedical_" + word + "_2";
-                    e.node2.displayText = "Ordered [variableAmount] " + d.itemName + ". Your new balance is [playerCredits].\n\n" +
+                    e.orderedNode = ScriptableObject.CreateInstance<TerminalNode>();
+                    e.orderedNode.name = "FrailtyMedical_" + word + "_2";
+                    e.orderedNode.displayText = "Ordered [variableAmount] " + d.itemName + ". Your new balance is [playerCredits].\n\n" +
                                           "Our contractors enjoy fast, free shipping while on the job! Any purchased items will arrive hourly at your approximate location.\n\n";
-                    e.node2.clearPreviousText = true;
-                    e.node2.maxCharactersToType = 15;
+                    e.orderedNode.clearPreviousText = true;
+                    e.orderedNode.maxCharactersToType = 15;
 
-                    e.node1 = ScriptableObject.CreateInstance<TerminalNode>();
-                    e.node1.name = "FrailtyMedical_" + word + "_1";
-                    e.node1.displayText = "You have requested to order " + d.itemName + ". Amount: [variableAmount].\nTotal cost of items: [totalCost].\n\nPlease CONFIRM or DENY.\n\n";
-                    e.node1.clearPreviousText = true;
-                    e.node1.maxCharactersToType = 35;
-                    e.node1.isConfirmationNode = true;
-                    e.node1.overrideOptions = true;
-                    e.node1.terminalOptions = new[] {
-                        new CompatibleNoun(confirm, e.node2),
+                    e.confirmNode = ScriptableObject.CreateInstance<TerminalNode>();
+                    e.confirmNode.name = "FrailtyMedical_" + word + "_1";
+                    e.confirmNode.displayText = "You have requested to order " + d.itemName + ". Amount: [variableAmount].\nTotal cost of items: [totalCost].\n\nPlease CONFIRM or DENY.\n\n";
+                    e.confirmNode.clearPreviousText = true;
+                    e.confirmNode.maxCharactersToType = 35;
+                    e.confirmNode.isConfirmationNode = true;
+                    e.confirmNode.overrideOptions = true;
+                    e.confirmNode.terminalOptions = new[] {
+                        new CompatibleNoun(confirm, e.orderedNode),
                         new CompatibleNoun(deny, cancelled)
                     };
 
                     // The buy noun is not attached here. Refresh adds or removes it depending on
                     // the config.
-                    e.noun = new CompatibleNoun(e.keyword, e.node1);
+                    e.noun = new CompatibleNoun(e.keyword, e.confirmNode);
                 }
                 // This is set on reused nodes as well, so they point at this item's position in
                 // the list rebuilt below.
-                e.node1.buyItemIndex = index;
-                e.node2.buyItemIndex = index;    // this is what vanilla reads to charge
-                e.node2.isConfirmationNode = false;
-                e.node2.playSyncedClip = 0;
+                e.confirmNode.buyItemIndex = index;
+                e.orderedNode.buyItemIndex = index;    // this is what vanilla reads to charge
+                e.orderedNode.isConfirmationNode = false;
+                e.orderedNode.playSyncedClip = 0;
 
                 // info node, same keyword
                 if (infoKeyword != null) {
@@ -132,7 +132,7 @@ namespace FrailtyMedical {
                 entries.Add(e);
             }
 
-            buy.allKeywords = keywords.ToArray();
+            nodes.allKeywords = keywords.ToArray();
             t.buyableItemsList = bought.ToArray();
             // Prices and buy nouns are set before the terminal is first used.
             Refresh();
@@ -150,8 +150,8 @@ namespace FrailtyMedical {
                 // Never below 1: a configured 0 or negative price is charged as 1.
                 int price = Mathf.Max(1, e.def.price());
                 e.item.creditsWorth = price;
-                e.node1.itemCost = price;                 // "Total cost" on the confirm screen
-                e.node2.itemCost = price;
+                e.confirmNode.itemCost = price;                 // "Total cost" on the confirm screen
+                e.orderedNode.itemCost = price;
                 // The noun is added or removed on every refresh, so switching the store setting
                 // takes effect the next time the terminal opens.
                 bool has = nouns.Contains(e.noun);
@@ -213,7 +213,7 @@ namespace FrailtyMedical {
                         if (e.info == null) return true;
                         __result = e.info;
                     } else {
-                        __result = e.node1;
+                        __result = e.confirmNode;
                     }
                     // Returning false skips the vanilla parser, and __result is shown instead.
                     return false;
@@ -466,7 +466,7 @@ namespace FrailtyMedical {
                 int itemsEnd = rows.FindIndex(itemsIdx + 1, r => IsHeader(r));
                 if (itemsEnd < 0) itemsEnd = rows.Count;
                 // a "-----" line right under the header is repeated under the MEDICAL header
-                object[] scrap = itemsIdx + 1 < rows.Count && IsBlankOrLine(rows[itemsIdx + 1]) && (rows[itemsIdx + 1][0]?.ToString() ?? "").StartsWith("-") ? rows[itemsIdx + 1] : null;
+                object[] divider = itemsIdx + 1 < rows.Count && IsBlankOrLine(rows[itemsIdx + 1]) && (rows[itemsIdx + 1][0]?.ToString() ?? "").StartsWith("-") ? rows[itemsIdx + 1] : null;
                 var medRows = new System.Collections.Generic.List<object[]>();
                 var items = new System.Collections.Generic.List<object[]>();
                 for (int i = itemsIdx + 1; i < itemsEnd; i++) {
@@ -478,15 +478,15 @@ namespace FrailtyMedical {
                 // blank separator rows belong between blocks, never at the hole's edges
                 var storeRows = new System.Collections.Generic.List<object[]>();
                 // A blank row is kept only after a non-blank one, so leading blanks and runs of
-                // blanks collapse. The "-----" scrap row is always kept.
-                foreach (object[] row in items) if (!IsBlankOrLine(row) || row == scrap || (storeRows.Count > 0 && !IsBlankOrLine(storeRows[storeRows.Count - 1]))) storeRows.Add(row);
-                while (storeRows.Count > 0 && IsBlankOrLine(storeRows[storeRows.Count - 1]) && storeRows[storeRows.Count - 1] != scrap) storeRows.RemoveAt(storeRows.Count - 1);
+                // blanks collapse. The "-----" divider row is always kept.
+                foreach (object[] row in items) if (!IsBlankOrLine(row) || row == divider || (storeRows.Count > 0 && !IsBlankOrLine(storeRows[storeRows.Count - 1]))) storeRows.Add(row);
+                while (storeRows.Count > 0 && IsBlankOrLine(storeRows[storeRows.Count - 1]) && storeRows[storeRows.Count - 1] != divider) storeRows.RemoveAt(storeRows.Count - 1);
                 var result = new System.Collections.Generic.List<object[]>();
                 result.AddRange(rows.Take(itemsIdx + 1));
                 result.AddRange(storeRows);
-                // The MEDICAL block is a blank row, a header, the repeated scrap line, then the
+                // The MEDICAL block is a blank row, a header, the repeated divider line, then the
                 // medical rows.
-                if (medRows.Count > 0) { result.Add(new object[] { "", "", "" }); result.Add(new object[] { "[MEDICAL]", "", "" }); if (scrap != null) result.Add(scrap); result.AddRange(medRows); }
+                if (medRows.Count > 0) { result.Add(new object[] { "", "", "" }); result.Add(new object[] { "[MEDICAL]", "", "" }); if (divider != null) result.Add(divider); result.AddRange(medRows); }
                 // A blank row always separates the rows after ITEMS from the preceding block.
                 if (itemsEnd < rows.Count) { result.Add(new object[] { "", "", "" }); result.AddRange(rows.Skip(itemsEnd)); }
                 // The list is cleared and refilled rather than replaced, so the table keeps the

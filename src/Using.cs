@@ -278,17 +278,17 @@ internal static class Using
 
     private static void Consume(PlayerControllerB player, MedItem d)
     {
-        // The count of uses spent including this one. With MaxUses 3 and used 2, left is 3, so a
+        // The count of uses spent including this one. With MaxUses 3 and used 2, spent is 3, so a
         // store item despawns.
-        int left = d.used + 1;
+        int spent = d.used + 1;
         // A store's item is despawned once its last use is spent.
-        if (left >= d.def.MaxUses && d.FromStore)
+        if (spent >= d.def.MaxUses && d.FromStore)
         {
             player.DespawnHeldObject();
             try { HUDManager.Instance.ClearControlTips(); } catch { }
             return;
         }
         // Otherwise the new spent count goes out with the scrap value unchanged.
-        Net.SendState(d.item, left, d.item.scrapValue);
+        Net.SendState(d.item, spent, d.item.scrapValue);
     }
 }
