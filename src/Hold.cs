@@ -78,9 +78,7 @@ namespace FrailtyMedical
             else if (arm.cached)
                 groundC = cam.TransformPoint(arm.anchorLocal);
 
-            Get(d.def.id, player, cam, groundC, false, 0f, false, out Vector3 target, out Quaternion r);
-            Vector3 c = target;
-            Quaternion rot = r;
+            Get(d.def.id, player, cam, groundC, false, 0f, false, out Vector3 c, out Quaternion rot);
 
             // With no capture yet, a use shows the idle pose for every player.
             if (!using_ || !arm.cached)
@@ -589,9 +587,8 @@ namespace FrailtyMedical
                     bool local = GameNetworkManager.Instance != null
                         && __instance == GameNetworkManager.Instance.localPlayerController;
 
-                    // The (object) casts make this a plain reference check: the clip playing must
-                    // be the kit sequence's own clip.
-                    bool kitPose = a.kitSeq != null && (object)a.anim == (object)a.kitSeq.Anim && a.mode == Arm.Mode.Anim;
+                    // The clip playing must be the kit sequence's own clip.
+                    bool kitPose = a.kitSeq != null && a.anim == a.kitSeq.Anim && a.mode == Arm.Mode.Anim;
                     // For the local player, the kit props are hidden every frame unless the kit
                     // clip is actively playing. Without this, they would stay visible after a use
                     // ends or is cancelled.

@@ -58,7 +58,7 @@ namespace FrailtyMedical
                 var s = t.localScale;
                 // Only the height scales: 0.062 at level 1, so 0.5 gives 0.031. The 0.01 floor
                 // keeps the scale from reaching zero.
-                t.localScale = new Vector3(s.x, 0.062f * Mathf.Max(0.01f, level), s.z);
+                t.localScale = new Vector3(s.x, MedItems.LiquidHeight * Mathf.Max(0.01f, level), s.z);
             }
         }
 

@@ -359,8 +359,7 @@ namespace FrailtyMedical
 
             // Pens: a liquid strip on each side of the barrel, so one of them faces the
             // player whichever way the pen sits.
-            bool pen = def.pen;
-            if (pen)
+            if (def.pen)
             {
                 Material liquid = ColorMaterial(baseMaterial, LiquidColor(def.id));
                 Mesh strip = LiquidStrip();
@@ -404,7 +403,7 @@ namespace FrailtyMedical
             }
 
             // Lifted off the floor by half the model's size; a pen also rests turned over.
-            if (pen)
+            if (def.pen)
             {
                 item.restingRotation = new Vector3(0f, 0f, 180f);
                 // Taken from the unturned size: a pen 0.06 wide rests 0.03 up, and nothing rests

@@ -105,9 +105,8 @@ namespace FrailtyMedical
                 r.ReadValueSafe(out float time); r.ReadValueSafe(out bool teammate);
                 Forward(UseMsg, sender, w =>
                 {
-                    ulong u = user;
-                    w.WriteValueSafe(ref u); u = id;
-                    w.WriteValueSafe(ref u);
+                    w.WriteValueSafe(ref user);
+                    w.WriteValueSafe(ref id);
                     w.WriteValueSafe(ref med);
                     w.WriteValueSafe(ref time);
                     w.WriteValueSafe(ref teammate);
@@ -161,8 +160,7 @@ namespace FrailtyMedical
                     w.WriteValueSafe(ref count);
                     for (int j = 0; j < count; j++)
                     {
-                        ulong id = ids[j];
-                        w.WriteValueSafe(ref id);
+                        w.WriteValueSafe(ref ids[j]);
                         w.WriteValueSafe(ref used[j]);
                     }
                 }, 0x10 + count * 0x10);
@@ -310,10 +308,9 @@ namespace FrailtyMedical
                 r.ReadValueSafe(out int med);
                 Forward(InjectMsg, sender, w =>
                 {
-                    int t = to, f = from, m = med;
-                    w.WriteValueSafe(ref t);
-                    w.WriteValueSafe(ref f);
-                    w.WriteValueSafe(ref m);
+                    w.WriteValueSafe(ref to);
+                    w.WriteValueSafe(ref from);
+                    w.WriteValueSafe(ref med);
                 }, 0x10);
                 PlayerControllerB me = Local.Player;
                 if (me == null || (int)me.playerClientId != to || me.isPlayerDead) return;
