@@ -125,8 +125,8 @@ namespace FrailtyMedical
 		private const float LineStep = 44.25f;
 
 		private static RectTransform row;
-		private static TMPro.TMP_FontAsset font;
-		private static UnityEngine.Material fontMaterial;
+		private static TMP_FontAsset font;
+		private static Material fontMaterial;
 		private static readonly List<Slot> slots = new List<Slot>();
 		private static readonly List<Buff> shown = new List<Buff>();
 		private static FieldInfo frailtyRowField;
@@ -286,9 +286,9 @@ namespace FrailtyMedical
 			if (font != null) s.value.font = font;
 			if (fontMaterial != null) s.value.fontSharedMaterial = fontMaterial;
 			s.value.fontSize = 11f;
-			s.value.alignment = TMPro.TextAlignmentOptions.Bottom;
+			s.value.alignment = TextAlignmentOptions.Bottom;
 			s.value.enableWordWrapping = false;
-			s.value.overflowMode = TMPro.TextOverflowModes.Overflow;
+			s.value.overflowMode = TextOverflowModes.Overflow;
 			s.value.raycastTarget = false;
 			return s;
 		}

@@ -6,17 +6,17 @@ namespace FrailtyMedical
 	// The pen and the dressing held during a use
 	internal static class KitProps
 	{
-		private static UnityEngine.GameObject pen;
-		private static UnityEngine.GameObject dressing;
+		private static GameObject pen;
+		private static GameObject dressing;
 		private static bool penWasOn, dressingWasOn;
 
-		private static UnityEngine.GameObject Pen =>
+		private static GameObject Pen =>
 			pen != null ? pen : (pen = MedItems.MakeProp("ETGc", MedItems.ModelScale(MedId.Morphine), red));
-		private static UnityEngine.GameObject Dressing =>
+		private static GameObject Dressing =>
 			dressing != null ? dressing : (dressing = MedItems.MakeProp("Dressing", MedItems.ModelScale(MedId.Bandage), null));
-		private static readonly UnityEngine.Color red = new UnityEngine.Color(0.9f, 0.08f, 0.1f);
+		private static readonly Color red = new Color(0.9f, 0.08f, 0.1f);
 
-		internal static void Place(bool isPen, bool show, Transform hand, UnityEngine.Vector3 localPos, Quaternion localRot, int layer, float liquid = 1f)
+		internal static void Place(bool isPen, bool show, Transform hand, Vector3 localPos, Quaternion localRot, int layer, float liquid = 1f)
 		{
 			// When hiding, a prop that doesn't exist yet isn't created just to be hidden.
 			var go = isPen ? (show ? Pen : pen) : (show ? Dressing : dressing);

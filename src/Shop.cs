@@ -205,7 +205,7 @@ namespace FrailtyMedical {
                     // "bandages 3" both give 3. The amount is clamped to 0..10, and no number
                     // means 1. A digit run too long for int makes int.Parse throw, and then the
                     // catch hands the sentence to the vanilla parser.
-                    string n = System.Text.RegularExpressions.Regex.Match(plain, @"\d+").Value;
+                    string n = Regex.Match(plain, @"\d+").Value;
                     __instance.playerDefinedAmount = string.IsNullOrWhiteSpace(n) ? 1 : Mathf.Clamp(int.Parse(n), 0, 10);
                     if (info) {
                         // Without an info keyword there is no info node, and the vanilla parser
@@ -456,7 +456,7 @@ namespace FrailtyMedical {
             try {
                 // The rows are edited through this list, because it is the object the table
                 // renders from.
-                var list = rowsProp.GetValue(__instance) as System.Collections.Generic.IList<object[]>;
+                var list = rowsProp.GetValue(__instance) as IList<object[]>;
                 if (list == null || list.Count == 0) return;
                 RefreshNames();
                 var rows = list.ToList();
@@ -467,8 +467,8 @@ namespace FrailtyMedical {
                 if (itemsEnd < 0) itemsEnd = rows.Count;
                 // a "-----" line right under the header is repeated under the MEDICAL header
                 object[] divider = itemsIdx + 1 < rows.Count && IsBlankOrLine(rows[itemsIdx + 1]) && (rows[itemsIdx + 1][0]?.ToString() ?? "").StartsWith("-") ? rows[itemsIdx + 1] : null;
-                var medRows = new System.Collections.Generic.List<object[]>();
-                var items = new System.Collections.Generic.List<object[]>();
+                var medRows = new List<object[]>();
+                var items = new List<object[]>();
                 for (int i = itemsIdx + 1; i < itemsEnd; i++) {
                     object[] row = rows[i];
                     string cell = row[0]?.ToString() ?? "";
@@ -476,12 +476,12 @@ namespace FrailtyMedical {
                     if (Separate && Find(medical, cell) != null) medRows.Add(row); else items.Add(row);
                 }
                 // blank separator rows belong between blocks, never at the hole's edges
-                var storeRows = new System.Collections.Generic.List<object[]>();
+                var storeRows = new List<object[]>();
                 // A blank row is kept only after a non-blank one, so leading blanks and runs of
                 // blanks collapse. The "-----" divider row is always kept.
                 foreach (object[] row in items) if (!IsBlankOrLine(row) || row == divider || (storeRows.Count > 0 && !IsBlankOrLine(storeRows[storeRows.Count - 1]))) storeRows.Add(row);
                 while (storeRows.Count > 0 && IsBlankOrLine(storeRows[storeRows.Count - 1]) && storeRows[storeRows.Count - 1] != divider) storeRows.RemoveAt(storeRows.Count - 1);
-                var result = new System.Collections.Generic.List<object[]>();
+                var result = new List<object[]>();
                 result.AddRange(rows.Take(itemsIdx + 1));
                 result.AddRange(storeRows);
                 // The MEDICAL block is a blank row, a header, the repeated divider line, then the
